@@ -113,7 +113,9 @@ namespace UnityEngine
         public void SetFloat(string n, float f) { props[n] = f; }
         public void SetFloat(int id, float f) { SetFloat(Shader.NameOf(id), f); }
         public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
+        public Texture GetTexture(int id) => GetTexture(Shader.NameOf(id) ?? "");
         public void SetTexture(string n, Texture t) { props[n] = t; }
+        public void SetTexture(int id, Texture t) { SetTexture(Shader.NameOf(id), t); }
         public void EnableKeyword(string k) { keywords.Add(k); }
         public void DisableKeyword(string k) { keywords.Remove(k); }
     }
