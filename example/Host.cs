@@ -254,8 +254,7 @@ namespace Example
         private void Raid(string name, Heightmap.Biome biome)
         {
             var rs = RandEventSystem.instance;
-            var ev = rs.m_events.First(e => e.m_name == name);
-            rs.StartRandomEvent(ev, Center(biome));
+            rs.StartRandomEvent(name, Center(biome));
             var active = rs.GetActiveEvent();
             _out.WriteLine("raid " + active.m_name + " duration " + active.m_duration.ToString("0", Inv) + "s max spawned "
                 + string.Join(",", active.m_spawn.Select(s => s.m_name + ":" + s.m_maxSpawned)) + " event chance " + rs.m_eventChance.ToString("0.##", Inv)

@@ -717,8 +717,7 @@ public class CharacterDrop : MonoBehaviour
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         var result = new List<KeyValuePair<GameObject, int>>();
-        int level = m_character.GetLevel();
-        int num = Mathf.Max(1, (int)Mathf.Pow(2f, level - 1));
+        int num = Mathf.Max(1, (int)Mathf.Pow(2f, m_character.GetLevel() - 1));
         foreach (var d in m_drops)
         {
             if (d.m_prefab == null || UnityEngine.Random.value > d.m_chance) continue;

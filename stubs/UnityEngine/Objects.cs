@@ -13,7 +13,13 @@ namespace UnityEngine
         private static int _nextId;
         private readonly int _id = ++_nextId;
         internal bool destroyed;
-        public string name;
+        private string _name;
+        /// A component's name is its object's name, as in Unity.
+        public string name
+        {
+            get => this is Component c && !ReferenceEquals(c.gameObject, null) ? c.gameObject._name : _name;
+            set { if (this is Component c && !ReferenceEquals(c.gameObject, null)) c.gameObject._name = value; else _name = value; }
+        }
         public HideFlags hideFlags;
         public int GetInstanceID() => _id;
         public override string ToString() => name;
@@ -183,6 +189,7 @@ namespace UnityEngine
                 awake = true;
                 foreach (var c in components.ToList()) Loop.Start(c);
             }
+            else foreach (var c in components.OfType<MonoBehaviour>().Where(c => !c.woken).ToList()) Loop.Start(c);
             foreach (var ch in transform.children.ToList()) ch.gameObject.Wake();
         }
     }
@@ -192,7 +199,13 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
         public string tag => gameObject?.tag;
-        internal object CloneRaw() { var o = (Component)MemberwiseClone(); o.Renew(); return o; }
+        internal object CloneRaw()
+        {
+            var o = (Component)MemberwiseClone();
+            o.Renew();
+            if (o is MonoBehaviour mb) mb.Reset();
+            return o;
+        }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
@@ -206,8 +219,9 @@ namespace UnityEngine
 
     public class MonoBehaviour : Behaviour
     {
-        internal readonly List<IEnumerator> routines = new List<IEnumerator>();
-        internal bool started;
+        internal List<IEnumerator> routines = new List<IEnumerator>();
+        internal void Reset() { routines = new List<IEnumerator>(); started = woken = false; }
+        internal bool started, woken;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (Loop.Step(routine)) routines.Add(routine);
@@ -264,7 +278,8 @@ namespace UnityEngine
         internal static void Start(Component c)
         {
             if (c is Camera cam) Camera.all.Add(cam);
-            if (!(c is MonoBehaviour mb)) return;
+            if (!(c is MonoBehaviour mb) || mb.woken) return;
+            mb.woken = true;
             Send(c, "Awake");
             if (!mb.destroyed) { Send(c, "OnEnable"); pending.Add(mb); }
         }
