@@ -55,8 +55,11 @@ namespace UnityEngine
         }
         internal void Renew() { typeof(Object).GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, ++_nextId); }
 
-        public static void Destroy(Object o) { DestroyImmediate(o); }
-        public static void Destroy(Object o, float delay) { DestroyImmediate(o); }
+        /// Destroy takes effect at the end of the frame, as in Unity.
+        internal static readonly List<Object> doomed = new List<Object>();
+        public static void Destroy(Object o) { if (!ReferenceEquals(o, null)) doomed.Add(o); }
+        public static void Destroy(Object o, float delay) { Destroy(o); }
+        internal static void DestroyDoomed() { var l = doomed.ToList(); doomed.Clear(); foreach (var o in l) DestroyImmediate(o); }
         public static void DestroyImmediate(Object o)
         {
             if (ReferenceEquals(o, null) || o.destroyed) return;
@@ -311,6 +314,7 @@ namespace UnityEngine
             foreach (var b in Behaviours())
                 for (int i = b.routines.Count - 1; i >= 0; i--) if (i < b.routines.Count && !Step(b.routines[i])) b.routines.RemoveAt(i);
             foreach (var b in Behaviours()) if (b.started) Send(b, "LateUpdate");
+            Object.DestroyDoomed();
             Time.Advance(dt);
             Input.EndFrame();
         }
