@@ -47,10 +47,15 @@ namespace Example
 
         private Host(TextWriter output) { _out = output; }
 
-        public static Host Boot(string configDir, bool jotunn, bool sls, bool worldgen, TextWriter output)
+        public static Host Boot(string configDir, bool jotunn, bool sls, bool worldgen, TextWriter output, params string[] presets)
         {
             var h = new Host(output);
             Directory.CreateDirectory(configDir);
+            foreach (var p in presets)
+            {
+                int dot = p.IndexOf('.'), eq = p.IndexOf('=');
+                File.AppendAllText(Path.Combine(configDir, WorldPlugin.Guid + ".cfg"), "\n[" + p.Substring(0, dot) + "]\n" + p.Substring(dot + 1, eq - dot - 1) + " = " + p.Substring(eq + 1) + "\n");
+            }
             Paths.ConfigPath = configDir;
             Chainloader.PluginInfos.Clear();
             // The loader lists every plug-in before any of them wakes.
@@ -112,7 +117,8 @@ namespace Example
             Player.name = "Player";
             _scene.Add(Player.gameObject);
             Player.OnSpawned();
-            Frames(1);
+            Loop.Frame(1f); // the loading screen's second
+            Loop.Gui();
         }
 
         private GameObject Prefab(string name)
@@ -128,6 +134,12 @@ namespace Example
             var d = g.AddComponent<ItemDrop>();
             d.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             d.m_itemData.m_dropPrefab = g;
+            d.m_itemData.m_shared.m_itemType = name.StartsWith("Staff") ? ItemDrop.ItemData.ItemType.TwoHandedWeapon
+                : name.StartsWith("Sword") || name.StartsWith("Mace") || name.StartsWith("Axe") ? ItemDrop.ItemData.ItemType.OneHandedWeapon
+                : name.StartsWith("Shield") ? ItemDrop.ItemData.ItemType.Shield : name.StartsWith("Helmet") ? ItemDrop.ItemData.ItemType.Helmet
+                : name.EndsWith("Chest") || name.EndsWith("Cuirass") ? ItemDrop.ItemData.ItemType.Chest
+                : name.EndsWith("Legs") || name.EndsWith("Greaves") ? ItemDrop.ItemData.ItemType.Legs : ItemDrop.ItemData.ItemType.Material;
+            d.m_itemData.m_shared.m_maxStackSize = d.m_itemData.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Material ? 50 : 1;
             return g;
         }
 
