@@ -1,0 +1,30 @@
+using System;
+using System.IO;
+using Example;
+
+namespace SyvoNor.Tests
+{
+    /// Boots the example host (the start) on a fresh config folder, or on a given one to read a former run's saves,
+    /// and plays command lines, giving back what it printed.
+    public sealed class Play : IDisposable
+    {
+        public readonly string Dir;
+        public readonly Host Host;
+        private readonly StringWriter _out = new StringWriter();
+
+        public Play(string dir = null, bool jotunn = false, bool sls = false, bool worldgen = false, params string[] presets)
+        {
+            Dir = dir ?? Path.Combine(Path.GetTempPath(), "syvonor-" + Guid.NewGuid().ToString("N"));
+            Host = Host.Boot(Dir, jotunn, sls, worldgen, _out, presets);
+        }
+
+        public string Run(params string[] lines)
+        {
+            _out.GetStringBuilder().Clear();
+            foreach (var l in lines) Host.Run(l);
+            return _out.ToString();
+        }
+
+        public void Dispose() => Host.Dispose();
+    }
+}
