@@ -1,0 +1,41 @@
+using Xunit;
+
+namespace SyvoNor.Tests
+{
+    public class JobTests
+    {
+        [Fact]
+        public void BossKillRaisesBiomeTierAnnouncesItAndScalesRaids()
+        {
+            using var p = new Play();
+            var kill = p.Run("spawn Eikthyr Meadows 5", "kill c1");
+            Assert.Contains("rpg_bk_meadows_1", kill);
+            Assert.Contains("[message] Center: The Meadows rises to Tier 2", kill);
+            var raid = p.Run("raid army_eikthyr Meadows");
+            Assert.Contains("Tier 2 Meadows siege!", raid);
+            Assert.DoesNotContain("duration 90s", raid);
+        }
+
+        [Fact]
+        public void CreatureThatIsNoRealBossRaisesNoTier()
+        {
+            using var p = new Play();
+            var kill = p.Run("spawn Troll BlackForest 5", "kill c1");
+            Assert.DoesNotContain("rpg_bk_", kill);
+            Assert.DoesNotContain("rises to Tier", kill);
+        }
+
+        [Fact]
+        public void DevStaffIsThereOnlyWhenEnabledAndOpensItsWindows()
+        {
+            using (var off = new Play())
+                Assert.Contains("error: no item DevStaff", off.Run("equip DevStaff"));
+            using var p = new Play(presets: "Dev.DevStaffEnabled=true");
+            Assert.Contains("god mode True", p.Run("equip DevStaff"));
+            Assert.Contains("Dev Staff: spawned Neck", p.Run("scroll 1", "click left"));
+            var gui = p.Run("click right", "gui");
+            Assert.Contains("[window] Beast Editor — Neck", gui);
+            Assert.Contains("[window] Spawn Editor — Neck", gui);
+        }
+    }
+}
