@@ -37,5 +37,26 @@ namespace SyvoNor.Tests
             Assert.Contains("[window] Beast Editor — Neck", gui);
             Assert.Contains("[window] Spawn Editor — Neck", gui);
         }
+        [Fact]
+        public void ForcedTierLevelsGearsNamesAndMultipliesLoot()
+        {
+            using var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2" });
+            var spawn = p.Run("spawn Skeleton BlackForest 10");
+            Assert.Contains("c1: Skeleton star 3 'Elite $enemy_skeleton' HP 160/160", spawn);
+            Assert.Contains("gear [", spawn);
+            var kill = p.Run("kill c1");
+            Assert.Contains("BoneFragments x5", kill);
+            Assert.Contains("Coins x", kill);
+        }
+
+        [Fact]
+        public void OldCurveIsMovedToTheNewDefaultsOnceWithABackup()
+        {
+            using var p = new Play(presets: "CreatureLeveling.TierWeights=0,0,0,100");
+            Assert.True(System.IO.File.Exists(p.Host.Plugin.Config.ConfigFilePath + ".pre_stars.bak"));
+            var cfg = p.Run("config CreatureLeveling");
+            Assert.Contains("TierWeights = 100,40,16", cfg);
+            Assert.Contains("StarCurveVersion = 2", cfg);
+        }
     }
 }
