@@ -58,5 +58,12 @@ namespace SyvoNor.Tests
             Assert.Contains("TierWeights = 100,40,16", cfg);
             Assert.Contains("StarCurveVersion = 2", cfg);
         }
+        [Fact]
+        public void WithTheStarLevelModInstalledAutoLeavesLevelsToIt()
+        {
+            using var p = new Play(sls: true, presets: new[] { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2" });
+            Assert.True(WorldPlugin.SlsMode);
+            Assert.Contains("c1: Skeleton star 0 ", p.Run("spawn Skeleton BlackForest 10"));
+        }
     }
 }
