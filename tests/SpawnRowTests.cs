@@ -17,9 +17,9 @@ namespace SyvoNor.Tests
         [Fact]
         public void WhileAliveRowTurnsOffOnceTheBossIsDead()
         {
-            using var p = new Play(presets: WolfInMeadows + "2,defeated_eikthyr");
+            using var p = new Play(presets: WolfInMeadows + "2,defeated_gdking");
             Assert.Contains("Wolf in Meadows: enabled True", p.Run("spawnlist Wolf"));
-            var after = p.Run("spawn Eikthyr Meadows 5", "kill c1", "frames 1", "spawnlist Wolf");
+            var after = p.Run("spawn gd_king BlackForest 5", "kill c1", "frames 1", "spawnlist Wolf");
             Assert.Contains("Wolf in Meadows: enabled False", after);
         }
     }

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Logging;
+using Xunit;
+
+namespace SyvoNor.Tests
+{
+    public class WorldLifeTests
+    {
+        // The link is looked up once a game process; each boot here stands for a new process.
+        static void NewProcess() => typeof(WorldPlugin).Assembly.GetType("SyvoNor.Content.WorldLifeLink")
+            .GetField("_tried", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+
+        [Fact]
+        public void LinkedGeneratorGetsTheHerdKindsAndItsChangedScalarIsFollowed()
+        {
+            var log = new List<string>();
+            Action<LogLevel, string, string> onLog = (level, source, msg) => log.Add(msg);
+            ManualLogSource.Logged += onLog;
+            try
+            {
+                NewProcess();
+                using (var p = new Play(jotunn: true, worldgen: true))
+                {
+                    Assert.Equal("herd", SyvoNorgen.WorldLife.Kind("GM_MooseMeadow"));
+                    Assert.Contains(log, l => l.Contains("linked to"));
+                    p.Run("worldlife herd 2");
+                    Assert.Contains(log, l => l.Contains("herd x2"));
+                }
+                log.Clear();
+                NewProcess();
+                using (new Play(jotunn: true)) Assert.Contains(log, l => l.Contains("not installed: own config"));
+            }
+            finally { ManualLogSource.Logged -= onLog; }
+        }
+    }
+}
