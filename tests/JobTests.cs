@@ -4,6 +4,8 @@ namespace SyvoNor.Tests
 {
     public class JobTests
     {
+        static readonly string[] ForcedTier3 = { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2" };
+
         [Fact]
         public void BossKillRaisesBiomeTierAnnouncesItAndScalesRaids()
         {
@@ -40,7 +42,7 @@ namespace SyvoNor.Tests
         [Fact]
         public void ForcedTierLevelsGearsNamesAndMultipliesLoot()
         {
-            using var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2" });
+            using var p = new Play(presets: ForcedTier3);
             var spawn = p.Run("spawn Skeleton BlackForest 10");
             Assert.Contains("c1: Skeleton star 3 'Elite $enemy_skeleton' HP 160/160", spawn);
             Assert.Contains("gear [", spawn);
@@ -61,7 +63,7 @@ namespace SyvoNor.Tests
         [Fact]
         public void WithTheStarLevelModInstalledAutoLeavesLevelsToIt()
         {
-            using var p = new Play(sls: true, presets: new[] { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2" });
+            using var p = new Play(sls: true, presets: ForcedTier3);
             Assert.True(WorldPlugin.SlsMode);
             Assert.Contains("c1: Skeleton star 0 ", p.Run("spawn Skeleton BlackForest 10"));
         }
