@@ -34,10 +34,12 @@ namespace SyvoNor.Tests
                 Assert.Contains("error: no item DevStaff", off.Run("equip DevStaff"));
             using var p = new Play(presets: "Dev.DevStaffEnabled=true");
             Assert.Contains("god mode True", p.Run("equip DevStaff"));
-            Assert.Contains("Dev Staff: spawned Neck", p.Run("scroll 1", "click left"));
+            // the wheel's pick is static, so it goes on from wherever an earlier test left it
+            var picked = System.Text.RegularExpressions.Regex.Match(p.Run("scroll 1", "click left"), "Dev Staff: spawned (\\w+)").Groups[1].Value;
+            Assert.NotEmpty(picked);
             var gui = p.Run("click right", "gui");
-            Assert.Contains("[window] Beast Editor — Neck", gui);
-            Assert.Contains("[window] Spawn Editor — Neck", gui);
+            Assert.Contains("[window] Beast Editor — " + picked, gui);
+            Assert.Contains("[window] Spawn Editor — " + picked, gui);
         }
         [Fact]
         public void ForcedTierLevelsGearsNamesAndMultipliesLoot()

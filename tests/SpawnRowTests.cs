@@ -22,5 +22,40 @@ namespace SyvoNor.Tests
             var after = p.Run("spawn gd_king BlackForest 5", "kill c1", "frames 1", "spawnlist Wolf");
             Assert.Contains("Wolf in Meadows: enabled False", after);
         }
+
+        [Fact]
+        public void SpawnEditorSaveSurvivesARestartAndResetPutsTheVanillaRowBack()
+        {
+            string[] pickWolf = { "goto Mountain", "equip DevStaff", "click right", "type Wolf", "press Wolf", "press Beast Editor — Wolf|Mtn" };
+            const string Vanilla = "Wolf in Mountain: enabled True chance 100 interval 90 max 2 group 1-1 key ''";
+            const string Saved = "Wolf in Mountain: enabled True chance 100 interval 90 max 2 group 1-1 key 'defeated_bonemass'";
+            string dir;
+            using (var p = new Play(presets: "Dev.DevStaffEnabled=true"))
+            {
+                dir = p.Dir;
+                Assert.Contains(Vanilla, p.Run("spawnlist Wolf"));
+                p.Run(pickWolf);
+                Assert.Contains("Spawn ON -> Mtn", p.Run("press Spawn Editor — Wolf|Bonemass", "press Spawn Editor — Wolf|SAVE SPAWN"));
+                Assert.Contains(Saved, p.Run("spawnlist Wolf"));
+            }
+            using (var p = new Play(dir))
+            {
+                Assert.Contains(Saved, p.Run("spawnlist Wolf"));
+                p.Run(pickWolf);
+                p.Run("press Beast Editor — Wolf|Reset → vanilla (Mtn)");
+                Assert.Contains(Vanilla, p.Run("spawnlist Wolf"));
+                Assert.Contains("SpawnRows = \n", p.Run("config Spawns").Replace("\r", ""));
+            }
+        }
+
+        [Fact]
+        public void AfterDeadRowSpawnsOnlyOnceTheBossIsDead()
+        {
+            using var p = new Play(presets: WolfInMeadows + "1,defeated_bonemass");
+            p.Run("spawn Bonemass Swamp 5");
+            Assert.DoesNotContain("Wolf star", p.Run("spawntick Meadows 3"));
+            p.Run("kill c1");
+            Assert.Contains("Wolf star", p.Run("spawntick Meadows 3"));
+        }
     }
 }

@@ -53,7 +53,8 @@ namespace UnityEngine
         public static void QueuePress(string label) { presses.Add(label); }
         /// Host side: text typed into the next text field drawn (of the window whose title starts with the part before '|').
         public static void QueueText(string text) { typed.Add(text); }
-        internal static void EndPass() { Shown.Clear(); Shown.AddRange(current); current.Clear(); }
+        /// A press or typed text that no control of the pass took is dropped, like a click on nothing.
+        internal static void EndPass() { Shown.Clear(); Shown.AddRange(current); current.Clear(); presses.Clear(); typed.Clear(); }
 
         internal static void Show(string s) { current.Add(s); }
         internal static bool Take(string text)
