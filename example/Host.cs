@@ -159,7 +159,9 @@ namespace Example
             body.transform.SetParent(g.transform);
             var tex = new Texture2D(4, 4);
             tex.SetPixels(Enumerable.Repeat(new Color(0.5f, 0.4f, 0.3f), 16).ToArray());
-            body.AddComponent<SkinnedMeshRenderer>().sharedMaterial = new Material((Shader)null) { name = name + "_mat", mainTexture = tex };
+            var mat = new Material((Shader)null) { name = name + "_mat", mainTexture = tex };
+            foreach (var hsv in new[] { "_Hue", "_Saturation", "_Value" }) mat.SetFloat(hsv, 0f); // the game's creature shader
+            body.AddComponent<SkinnedMeshRenderer>().sharedMaterial = mat;
             g.AddComponent<LevelEffects>();
             if (humanoid) g.AddComponent<VisEquipment>();
             return g;
@@ -257,7 +259,9 @@ namespace Example
             if (c == null) { _out.WriteLine(id + ": gone"); return; }
             string gear = c is Humanoid h ? string.Join(", ", h.GetInventory().GetAllItems().Select(i => i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name)) : "";
             var r = c.GetComponentInChildren<Renderer>();
-            var tex = r?.sharedMaterial?.mainTexture as Texture2D;
+            var block = new MaterialPropertyBlock();
+            r?.GetPropertyBlock(block);
+            var tex = (block.GetTexture("_MainTex") ?? r?.sharedMaterial?.mainTexture) as Texture2D;
             _out.WriteLine(id + ": " + Utils.GetPrefabName(c.gameObject) + " star " + (c.GetLevel() - 1) + " '" + c.GetHoverName() + "' HP "
                 + c.GetHealth().ToString("0", Inv) + "/" + c.GetMaxHealth().ToString("0", Inv) + " biome " + Heightmap.FindBiome(c.transform.position)
                 + (gear.Length > 0 ? " gear [" + gear + "]" : "") + (tex != null ? " fur " + tex.GetPixel(0, 0) : ""));

@@ -571,7 +571,7 @@ namespace SyvoNor
                 }
 
                 // ---- ghost preview: rebuild when the selection changes ----
-                if (_ghostSel != _sel)
+                if (_ghostSel != _sel || _ghost == null)   // also after a world reload destroyed it
                 {
                     // The old ghost is only hidden; it stays in the cache for reuse.
                     if (_ghost != null) _ghost.SetActive(false);
@@ -852,7 +852,7 @@ namespace SyvoNor
                 // Saves to the biome chosen by the chips, which can differ from the biome the
                 // player is standing in.
                 BiomeVariants.AddOrUpdateVariant(Sel(), Biomes[_tBiome], _tName, _tHue, _tSat, _tVal, _tBright,
-                    _tScale, _tHp, _tDmg, _tBreath, "", _tMode, _tStarCap, _workParts);
+                    _tScale, _tHp, _tDmg, _tBreath, BiomeVariants.GetVariantProjectile(BiomeVariants.FindVariantIndex(Sel(), Biomes[_tBiome])), _tMode, _tStarCap, _workParts);
                 BiomeVariants.SaveConfig();
                 // Tick then reloads from the player's current biome, so after saving to another
                 // biome the sliders show the current biome's values again.

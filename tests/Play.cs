@@ -25,6 +25,9 @@ namespace SyvoNor.Tests
             return _out.ToString();
         }
 
+        /// The Dev Staff picker's lines that load a creature afresh: its pick is static and stays from an earlier Play.
+        public static string[] Pick(string creature) => new[] { "type " + creature, "press KILL ALL", "frames 1", "press " + creature, "frames 1" };
+
         public void Dispose() => Host.Dispose();
     }
 }

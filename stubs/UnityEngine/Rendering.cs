@@ -130,6 +130,7 @@ namespace UnityEngine
         public void SetTexture(string n, Texture t) { props[n] = t; }
         public void SetTexture(int id, Texture t) { props[Shader.NameOf(id)] = t; }
         public Color GetColor(string n) => props.TryGetValue(n, out var v) && v is Color c ? c : Color.clear;
+        public Texture GetTexture(string n) => props.TryGetValue(n, out var v) ? v as Texture : null;
         public void Clear() { props.Clear(); }
     }
 
