@@ -133,6 +133,7 @@ namespace Example
             var g = Prefab(name);
             var d = g.AddComponent<ItemDrop>();
             d.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
+            d.m_itemData.m_shared.m_icons = new[] { Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero) }; // blank placeholder art
             d.m_itemData.m_dropPrefab = g;
             d.m_itemData.m_shared.m_itemType = name.StartsWith("Staff") ? ItemDrop.ItemData.ItemType.TwoHandedWeapon
                 : name.StartsWith("Sword") || name.StartsWith("Mace") || name.StartsWith("Axe") ? ItemDrop.ItemData.ItemType.OneHandedWeapon

@@ -19,6 +19,26 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void LocalPlayerLevelIsPublishedToItsZdo()
+        {
+            using var p = new Play();
+            p.Host.Player.m_customData["rpg_level"] = "7";
+            p.Run("frames 300");
+            Assert.Equal(7, p.Host.Player.GetComponent<ZNetView>().GetZDO().GetInt("vgw_plevel".GetStableHashCode(), 0));
+        }
+
+        [Fact]
+        public void EquippedGearDropsOnDeathByItsChance()
+        {
+            foreach (var chance in new[] { "1", "0" })
+            {
+                using var p = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(ForcedTier3, new[] { "CreatureGear.GearDropChance=-1", "CreatureGear.EquippedDropChance=" + chance })));
+                var kill = p.Run("spawn Skeleton BlackForest 10", "kill c1");
+                Assert.Equal(chance == "1", System.Text.RegularExpressions.Regex.IsMatch(kill, "drops: (SwordBronze|MaceBronze) x1, ShieldBronzeBuckler x1"));
+            }
+        }
+
+        [Fact]
         public void CreatureThatIsNoRealBossRaisesNoTier()
         {
             using var p = new Play();
