@@ -39,6 +39,34 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void TierRollKeepsToMaxStarSkipsBadWeightsAndCapsTheTilt()
+        {
+            using (var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2", "CreatureLeveling.MaxStar=2" }))
+                Assert.Contains("c1: Troll star 0 ", p.Run("spawn Troll BlackForest 5"));
+            using (var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,x,100", "CreatureLeveling.StarCurveVersion=2" }))
+                Assert.Contains("c1: Troll star 1 ", p.Run("spawn Troll BlackForest 5"));
+            using (var p = new Play(presets: new[] { "CreatureLeveling.PlayerLevelTilt=1", "CreatureLeveling.MaxTilt=0.4" }))
+            {
+                Assert.Equal(0.4f, DifficultyTracker.Difficulty("meadows", 1000));
+                Assert.Equal(0f, DifficultyTracker.Difficulty("meadows", -1000));
+            }
+        }
+
+        [Fact]
+        public void StarLootStacksTheDropsUnlessStackingIsOff()
+        {
+            foreach (var stack in new[] { true, false })
+            {
+                using var p = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(ForcedTier3, new[] { "Drops.StackDropsIfNoArmory=" + stack })));
+                p.Run("spawn Skeleton BlackForest 10");
+                int Bones() => System.Linq.Enumerable.Count(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => Utils.GetPrefabName(d.gameObject) == "BoneFragments");
+                int before = Bones();
+                Assert.Contains("BoneFragments x5", p.Run("kill c1"));
+                Assert.Equal(stack ? 1 : 5, Bones() - before);
+            }
+        }
+
+        [Fact]
         public void CreatureThatIsNoRealBossRaisesNoTier()
         {
             using var p = new Play();
