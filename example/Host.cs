@@ -163,7 +163,7 @@ namespace Example
             var mat = new Material((Shader)null) { name = name + "_mat", mainTexture = tex };
             foreach (var hsv in new[] { "_Hue", "_Saturation", "_Value" }) mat.SetFloat(hsv, 0f); // the game's creature shader
             body.AddComponent<SkinnedMeshRenderer>().sharedMaterial = mat;
-            g.AddComponent<LevelEffects>();
+            g.AddComponent<LevelEffects>().m_levelSetups.AddRange(new[] { new LevelEffects.LevelSetup { m_scale = 1.1f }, new LevelEffects.LevelSetup { m_scale = 1.2f } }); // the game's 1★ and 2★ looks
             if (humanoid) g.AddComponent<VisEquipment>();
             return g;
         }
@@ -211,6 +211,7 @@ namespace Example
                     case "type": GUI.QueueText(rest); Gui(false); break;
                     case "gui": Gui(true); break;
                     case "frames": Frames(int.Parse(a[1], Inv)); break;
+                    case "hud": Hud(); break;
                     case "spawnlist": SpawnList(a[1]); break;
                     case "spawntick": SpawnTick(Biome(a[1]), a.Length > 2 ? int.Parse(a[2], Inv) : 1); break;
                     case "keys": _out.WriteLine("keys: " + string.Join(", ", ZoneSystem.instance.GetGlobalKeys().OrderBy(k => k, StringComparer.Ordinal))); break;
@@ -255,6 +256,15 @@ namespace Example
             _out.WriteLine("  keys: " + string.Join(", ", ZoneSystem.instance.GetGlobalKeys().OrderBy(k => k, StringComparer.Ordinal)));
         }
 
+        /// Each enemy bar's name and its shown star pips (level_2 is one star, level_3 two, each extra clone one more).
+        private void Hud()
+        {
+            Frames(1);
+            foreach (var name in EnemyHud.instance.GetComponentsInChildren<TMPro.TMP_Text>(true))
+                _out.WriteLine("bar '" + name.text + "' stars " + name.transform.parent.gameObject.GetComponentsInChildren<RectTransform>()
+                    .Sum(r => r.name == "level_2" ? 1 : r.name == "level_3" ? 2 : r.name.StartsWith("rpg_star_extra") ? 1 : 0));
+        }
+
         private void Describe(string id, Character c)
         {
             if (c == null) { _out.WriteLine(id + ": gone"); return; }
@@ -265,7 +275,7 @@ namespace Example
             var tex = (block.GetTexture("_MainTex") ?? r?.sharedMaterial?.mainTexture) as Texture2D;
             _out.WriteLine(id + ": " + Utils.GetPrefabName(c.gameObject) + " star " + (c.GetLevel() - 1) + " '" + c.GetHoverName() + "' HP "
                 + c.GetHealth().ToString("0", Inv) + "/" + c.GetMaxHealth().ToString("0", Inv) + " biome " + Heightmap.FindBiome(c.transform.position)
-                + (gear.Length > 0 ? " gear [" + gear + "]" : "") + (tex != null ? " fur " + tex.GetPixel(0, 0) : ""));
+                + (gear.Length > 0 ? " gear [" + gear + "]" : "") + (tex != null ? " fur " + tex.GetPixel(0, 0) : "") + " size " + c.transform.localScale.x.ToString("0.##", Inv));
         }
 
         private void Raid(string name, Heightmap.Biome biome)

@@ -67,6 +67,15 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void StarsAboveTwoGetExtendedLooksAndExtraHudPips()
+        {
+            using var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,0,0,0,0,100", "CreatureLeveling.StarCurveVersion=2" });
+            Assert.Contains("star 5 'Champion $enemy_skeleton'", p.Run("spawn Skeleton BlackForest 10"));
+            Assert.EndsWith("size 1.38", p.Run("frames 1", "show").TrimEnd());
+            Assert.Contains("bar 'Champion $enemy_skeleton' stars 5", p.Run("hud"));
+        }
+
+        [Fact]
         public void CreatureThatIsNoRealBossRaisesNoTier()
         {
             using var p = new Play();

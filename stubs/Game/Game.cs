@@ -791,7 +791,7 @@ public class EnemyHud : MonoBehaviour
     {
         public Character m_character;
         public GameObject m_gui;
-        public GameObject m_level2, m_level3;
+        public RectTransform m_level2, m_level3;
         public TMPro.TMP_Text m_name;
     }
     public static EnemyHud instance;
@@ -816,15 +816,15 @@ public class EnemyHud : MonoBehaviour
             {
                 var gui = new GameObject("hud");
                 gui.transform.SetParent(transform);
-                var l2 = new GameObject("level_2", typeof(RectTransform)); l2.transform.SetParent(gui.transform);
-                var l3 = new GameObject("level_3", typeof(RectTransform)); l3.transform.SetParent(gui.transform);
+                var l2 = (RectTransform)new GameObject("level_2", typeof(RectTransform)).transform; l2.SetParent(gui.transform);
+                var l3 = (RectTransform)new GameObject("level_3", typeof(RectTransform)).transform; l3.SetParent(gui.transform);
                 var nm = new GameObject("Name").AddComponent<TMPro.TMP_Text>(); nm.transform.SetParent(gui.transform);
                 hud = new HudData { m_character = c, m_gui = gui, m_level2 = l2, m_level3 = l3, m_name = nm };
                 m_huds[c] = hud;
             }
             hud.m_name.text = c.GetHoverName();
-            hud.m_level2.SetActive(c.GetLevel() == 2);
-            hud.m_level3.SetActive(c.GetLevel() >= 3);
+            hud.m_level2.gameObject.SetActive(c.GetLevel() == 2);
+            hud.m_level3.gameObject.SetActive(c.GetLevel() >= 3);
         }
     }
 }

@@ -101,11 +101,11 @@ namespace UnityEngine
         public GameObject(string name, params Type[] types)
         {
             this.name = name;
-            transform = new Transform();
+            transform = types.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
             Attach(transform);
             live.Add(this);
             awake = true;
-            foreach (var t in types) AddComponent(t);
+            foreach (var t in types) if (t != typeof(RectTransform)) AddComponent(t);
         }
         public GameObject gameObject => this;
         private void Attach(Component c) { c.gameObject = this; components.Add(c); }
