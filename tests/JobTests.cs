@@ -76,6 +76,17 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void EliteTitlesFollowTheirSwitchAndPrefixes()
+        {
+            using (var off = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(ForcedTier3, "CreatureLeveling.EliteNames=false"))))
+                Assert.Contains("c1: Skeleton star 3 '$enemy_skeleton'", off.Run("spawn Skeleton BlackForest 10"));
+            using var p = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(ForcedTier3, "CreatureLeveling.EliteNamePrefixes=Draugr")));
+            var shown = p.Run("spawn Skeleton BlackForest 10", "spawn Draugr Swamp 10");
+            Assert.Contains("c1: Skeleton star 3 '$enemy_skeleton'", shown);
+            Assert.Contains("c2: Draugr star 3 'Elite $enemy_draugr'", shown);
+        }
+
+        [Fact]
         public void CreatureThatIsNoRealBossRaisesNoTier()
         {
             using var p = new Play();
