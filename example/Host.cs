@@ -35,6 +35,7 @@ namespace Example
             ("Eikthyr", Heightmap.Biome.Meadows, "defeated_eikthyr", false, true, 500), ("gd_king", Heightmap.Biome.BlackForest, "defeated_gdking", false, true, 2500),
             ("Bonemass", Heightmap.Biome.Swamp, "defeated_bonemass", false, true, 5000), ("Dragon", Heightmap.Biome.Mountain, "defeated_dragon", false, true, 7500),
             ("FrozenKing", Heightmap.Biome.DeepNorth, "defeated_frozenking", false, true, 9000),
+            ("Moose", Heightmap.Biome.DeepNorth, null, false, false, 400), ("Seal", Heightmap.Biome.DeepNorth, null, false, false, 200),
         };
         private static readonly string[] ItemTable =
         {
@@ -43,6 +44,8 @@ namespace Example
             "ArmorIronChest", "ArmorIronLegs", "SwordBronze", "MaceBronze", "ShieldBronzeBuckler", "HelmetBronze", "ArmorBronzeChest",
             "ArmorBronzeLegs", "SwordBlackmetal", "AxeBlackMetal", "ShieldBlackmetal", "HelmetPadded", "ArmorPaddedCuirass", "ArmorPaddedGreaves",
             "ArmorCarapaceChest", "ArmorCarapaceLegs", "Bronze", "Iron", "Silver", "BlackMetal", "HardAntler", "Resin", "Flint",
+            "TrophyWolf", "TrophyBjorn", "TrophyBjornUndead", "BjornHide", "TrophySeal", "SealHide", "SealBlubber", "CookedSealBlubber",
+            "TrophyMoose", "MooseSinew", "MooseMeat", "MooseHide", "CookedMooseMeat",
         };
 
         private Host(TextWriter output) { _out = output; }
