@@ -7,10 +7,10 @@ namespace SyvoNor.Tests
     public class ContentTests
     {
         [Fact]
-        public void WithJotunnTheMeadowElkIsPassiveUntilHitAndABiomePeltCountsAsWolfPelt()
+        public void WithJotunnTheMeadowElkIsNamedAndPassiveUntilHitAndABiomePeltCountsAsWolfPelt()
         {
             using var p = new Play(jotunn: true);
-            Assert.Contains("GM_MooseMeadow star", p.Run("spawn GM_MooseMeadow Meadows 5"));
+            Assert.Contains("'Eurasian Elk'", p.Run("spawn GM_MooseMeadow Meadows 5")); // its name token is translated
             var elk = Character.GetAllCharacters().First(c => Utils.GetPrefabName(c.gameObject) == "GM_MooseMeadow");
             Assert.False(BaseAI.IsEnemy(elk, p.Host.Player));
             elk.Damage(new HitData { m_damage = { m_blunt = 1f }, m_attacker = p.Host.Player.GetZDOID() });
