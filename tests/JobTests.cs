@@ -137,5 +137,16 @@ namespace SyvoNor.Tests
             Assert.True(WorldPlugin.SlsMode);
             Assert.Contains("c1: Skeleton star 0 ", p.Run("spawn Skeleton BlackForest 10"));
         }
+
+        [Fact]
+        public void StarSystemWorldOrAnAbsentStarLevelModKeepsTheOwnLeveling()
+        {
+            foreach (var (sls, mode) in new[] { (true, "World"), (false, "SLS") })
+            {
+                using var p = new Play(sls: sls, presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(ForcedTier3, "General.StarSystem=" + mode)));
+                Assert.False(WorldPlugin.SlsMode);
+                Assert.Contains("c1: Skeleton star 3 ", p.Run("spawn Skeleton BlackForest 10"));
+            }
+        }
     }
 }
