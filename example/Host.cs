@@ -201,6 +201,7 @@ namespace Example
                 {
                     case "spawn": Spawn(a[1], Biome(a[2]), a.Length > 3 ? F(a[3]) : 10f); break;
                     case "kill": Kill(a[1]); break;
+                    case "reload": Reload(a[1]); break;
                     case "show": foreach (var kv in _named.Where(kv => a.Length < 2 || kv.Key == a[1])) Describe(kv.Key, kv.Value); break;
                     case "goto": Player.transform.position = Center(Biome(a[1])); break;
                     case "days": ZoneSystem.instance.AdvanceDays(int.Parse(a[1], Inv)); _out.WriteLine("day " + ZoneSystem.instance.GetDay()); break;
@@ -244,6 +245,20 @@ namespace Example
             _named[id] = c;
             Describe(id, c);
             return c;
+        }
+
+        /// The creature leaves and is loaded back from its saved ZDO, as when its zone reloads.
+        private void Reload(string id)
+        {
+            var c = _named[id];
+            var prefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(c.gameObject));
+            UnityEngine.Object.Destroy(c.gameObject);
+            ZNetView.m_initZDO = c.GetComponent<ZNetView>().GetZDO();
+            ZNetView.m_useInitZDO = true;
+            try { _named[id] = UnityEngine.Object.Instantiate(prefab, c.transform.position, Quaternion.identity).GetComponent<Character>(); }
+            finally { ZNetView.m_useInitZDO = false; ZNetView.m_initZDO = null; }
+            Frames(1);
+            Describe(id, _named[id]);
         }
 
         public void Kill(string id)

@@ -87,6 +87,15 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void ALeveledCreatureKeepsItsStarsWhenItIsLoadedAgain()
+        {
+            using var p = new Play(presets: ForcedTier3);
+            p.Run("spawn Skeleton BlackForest 10", "set CreatureLeveling TierWeights 100,0,0,0");
+            Assert.Contains("c2: Skeleton star 0 ", p.Run("spawn Skeleton BlackForest 10"));
+            Assert.Contains("c1: Skeleton star 3 ", p.Run("reload c1"));
+        }
+
+        [Fact]
         public void CreatureThatIsNoRealBossRaisesNoTier()
         {
             using var p = new Play();

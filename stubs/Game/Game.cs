@@ -93,7 +93,10 @@ public class ZDO
 public class ZNetView : MonoBehaviour
 {
     private ZDO m_zdo;
-    private void Awake() { m_zdo = new ZDO(); }
+    /// Set while an object is loaded back from its saved ZDO.
+    public static ZDO m_initZDO;
+    public static bool m_useInitZDO;
+    private void Awake() { m_zdo = m_useInitZDO ? m_initZDO : new ZDO(); }
     public ZDO GetZDO() => m_zdo ?? (m_zdo = new ZDO());
     public bool IsValid() => this && GetZDO() != null;
     public bool IsOwner() => true;
@@ -411,6 +414,7 @@ public class Character : MonoBehaviour
     {
         s_characters.Add(this);
         m_nview = GetComponent<ZNetView>() ?? gameObject.AddComponent<ZNetView>();
+        m_level = m_nview.GetZDO().GetInt(ZDOVars.s_level, 1);
         if (m_nview.GetZDO().GetFloat(ZDOVars.s_health, -1f) < 0f) m_nview.GetZDO().Set(ZDOVars.s_health, GetMaxHealth());
     }
     [MethodImpl(MethodImplOptions.NoInlining)]
