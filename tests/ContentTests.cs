@@ -23,5 +23,18 @@ namespace SyvoNor.Tests
             inv.RemoveItem(wolfPelt, 1);
             Assert.Equal(1, inv.CountItems(wolfPelt));
         }
+
+        [Fact]
+        public void ItemNamesShowThroughTheGamesLocalizationAndAnUntranslatedTokenStaysAsItIs()
+        {
+            // the staff's item list is built once a game process; this boot stands for a new one
+            typeof(WorldPlugin).Assembly.GetType("SyvoNor.DevStaff").GetField("_itemList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            using var p = new Play(jotunn: true, presets: "Dev.DevStaffEnabled=true");
+            p.Run("equip DevStaff", "click right");
+            p.Run(Play.Pick("Wolf"));
+            p.Run("press Drop Editor — Wolf|+ add drop", "press Drop Editor — Wolf|Dire Wolf Pelt", "press Drop Editor — Wolf|+ add drop", "press Drop Editor — Wolf|$item_coins");
+            p.Run("press Drop Editor — Wolf|SAVE DROPS");
+            Assert.Contains("|VGM_WolfPelt_BlackForest,1,1,0.5,1,1,|Coins,1,1,0.5,1,1,", p.Run("config BiomeVariants"));
+        }
     }
 }
