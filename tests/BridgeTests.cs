@@ -1,0 +1,46 @@
+using System.Linq;
+using Xunit;
+
+namespace SyvoNor.Tests
+{
+    public class BridgeTests
+    {
+        [Fact]
+        public void InSlsModeTheStaffHandsItsSpawnToTheStarLevelModAtTheKeypadTier()
+        {
+            using var p = new Play(sls: true, presets: "Dev.DevStaffEnabled=true");
+            Assert.Contains("Dev Staff: spawned", p.Run("equip DevStaff", "key Keypad5", "click left"));
+            var spawned = Character.GetAllCharacters().Last(c => !c.IsPlayer());
+            Assert.Equal(6, spawned.GetLevel());
+            Assert.True(spawned.GetZNetView().GetZDO().GetBool("SLS_SPAWN_MANAGED"));
+        }
+
+        [Fact]
+        public void InWorldModeTheExclusionKeepsTheStarLevelModOffTheLevels()
+        {
+            using var p = new Play(sls: true, presets: "General.StarSystem=World");
+            p.Run("spawn Troll BlackForest 5");
+            var troll = Character.GetAllCharacters().Last(c => !c.IsPlayer());
+            Assert.False(StarLevelSystem.modules.APIReciever.UpdateCreatureLevel(troll, 4));
+        }
+
+        [Fact]
+        public void WhenTheStarLevelModOwnsRaidsWorldRaidScalingStepsAside()
+        {
+            var log = new System.Collections.Generic.List<string>();
+            System.Action<BepInEx.Logging.LogLevel, string, string> onLog = (level, source, msg) => log.Add(msg);
+            BepInEx.Logging.ManualLogSource.Logged += onLog;
+            try
+            {
+                foreach (var sls in new[] { false, true })
+                {
+                    using var p = new Play(sls: sls);
+                    log.Clear();
+                    p.Run("raid army_eikthyr Meadows");
+                    Assert.Equal(!sls, log.Any(l => l.Contains("(Tier 1 siege)")));
+                }
+            }
+            finally { BepInEx.Logging.ManualLogSource.Logged -= onLog; }
+        }
+    }
+}
