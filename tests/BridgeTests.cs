@@ -42,5 +42,16 @@ namespace SyvoNor.Tests
             }
             finally { BepInEx.Logging.ManualLogSource.Logged -= onLog; }
         }
+
+        [Fact]
+        public void ABossTheStarLevelModMarkedNemesisRaisesNoTier()
+        {
+            using var p = new Play(sls: true);
+            p.Run("spawn Dragon Mountain 5");
+            Character.GetAllCharacters().Last(c => !c.IsPlayer()).GetZNetView().GetZDO().Set("SLS_NEM_BOSS", true); // as that mod marks its nemesis
+            var kill = p.Run("kill c1");
+            Assert.Contains("defeated_dragon", kill);
+            Assert.DoesNotContain("rpg_bk_", kill);
+        }
     }
 }
