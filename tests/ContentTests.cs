@@ -7,7 +7,7 @@ namespace SyvoNor.Tests
     public class ContentTests
     {
         [Fact]
-        public void WithJotunnTheMeadowElkIsNamedAndPassiveUntilHitAndABiomePeltCountsAsWolfPelt()
+        public void WithJotunnTheMeadowElkIsNamedAndPassiveUntilHitAndABiomePeltCountsAndIsConsumedAsWolfPelt()
         {
             using var p = new Play(jotunn: true);
             Assert.Contains("'Eurasian Elk'", p.Run("spawn GM_MooseMeadow Meadows 5")); // its name token is translated
@@ -22,6 +22,10 @@ namespace SyvoNor.Tests
             Assert.Equal(2, inv.CountItems(wolfPelt));
             inv.RemoveItem(wolfPelt, 1);
             Assert.Equal(1, inv.CountItems(wolfPelt));
+            var cost = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("WolfPelt").GetComponent<ItemDrop>(), m_amount = 1 } };
+            Assert.True(p.Host.Player.HaveRequirements(cost, 1));
+            p.Host.Player.ConsumeResources(cost, 1);
+            Assert.DoesNotContain(inv.GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "VGM_WolfPelt_BlackForest");
         }
 
         [Fact]
