@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace SyvoNor.Tests
@@ -5,6 +6,7 @@ namespace SyvoNor.Tests
     public class JobTests
     {
         static readonly string[] ForcedTier3 = { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2" };
+        static string[] ForcedTier3And(params string[] more) => ForcedTier3.Concat(more).ToArray();
 
         [Fact]
         public void BossKillRaisesBiomeTierAnnouncesItAndScalesRaids()
@@ -32,7 +34,7 @@ namespace SyvoNor.Tests
         {
             foreach (var chance in new[] { "1", "0" })
             {
-                using var p = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(ForcedTier3, new[] { "CreatureGear.GearDropChance=-1", "CreatureGear.EquippedDropChance=" + chance })));
+                using var p = new Play(presets: ForcedTier3And("CreatureGear.GearDropChance=-1", "CreatureGear.EquippedDropChance=" + chance));
                 var kill = p.Run("spawn Skeleton BlackForest 10", "kill c1");
                 Assert.Equal(chance == "1", System.Text.RegularExpressions.Regex.IsMatch(kill, "drops: (SwordBronze|MaceBronze) x1, ShieldBronzeBuckler x1"));
             }
@@ -57,9 +59,9 @@ namespace SyvoNor.Tests
         {
             foreach (var stack in new[] { true, false })
             {
-                using var p = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(ForcedTier3, new[] { "Drops.StackDropsIfNoArmory=" + stack })));
+                using var p = new Play(presets: ForcedTier3And("Drops.StackDropsIfNoArmory=" + stack));
                 p.Run("spawn Skeleton BlackForest 10");
-                int Bones() => System.Linq.Enumerable.Count(UnityEngine.Object.FindObjectsOfType<ItemDrop>(), d => Utils.GetPrefabName(d.gameObject) == "BoneFragments");
+                int Bones() => UnityEngine.Object.FindObjectsOfType<ItemDrop>().Count(d => Utils.GetPrefabName(d.gameObject) == "BoneFragments");
                 int before = Bones();
                 Assert.Contains("BoneFragments x5", p.Run("kill c1"));
                 Assert.Equal(stack ? 1 : 5, Bones() - before);
@@ -78,9 +80,9 @@ namespace SyvoNor.Tests
         [Fact]
         public void EliteTitlesFollowTheirSwitchAndPrefixes()
         {
-            using (var off = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(ForcedTier3, "CreatureLeveling.EliteNames=false"))))
+            using (var off = new Play(presets: ForcedTier3And("CreatureLeveling.EliteNames=false")))
                 Assert.Contains("c1: Skeleton star 3 '$enemy_skeleton'", off.Run("spawn Skeleton BlackForest 10"));
-            using var p = new Play(presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(ForcedTier3, "CreatureLeveling.EliteNamePrefixes=Draugr")));
+            using var p = new Play(presets: ForcedTier3And("CreatureLeveling.EliteNamePrefixes=Draugr"));
             var shown = p.Run("spawn Skeleton BlackForest 10", "spawn Draugr Swamp 10");
             Assert.Contains("c1: Skeleton star 3 '$enemy_skeleton'", shown);
             Assert.Contains("c2: Draugr star 3 'Elite $enemy_draugr'", shown);
@@ -152,7 +154,7 @@ namespace SyvoNor.Tests
         {
             foreach (var (sls, mode) in new[] { (true, "World"), (false, "SLS") })
             {
-                using var p = new Play(sls: sls, presets: System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Append(ForcedTier3, "General.StarSystem=" + mode)));
+                using var p = new Play(sls: sls, presets: ForcedTier3And("General.StarSystem=" + mode));
                 Assert.False(WorldPlugin.SlsMode);
                 Assert.Contains("c1: Skeleton star 3 ", p.Run("spawn Skeleton BlackForest 10"));
             }

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace SyvoNor.Tests
@@ -26,7 +27,7 @@ namespace SyvoNor.Tests
         [Fact]
         public void SpawnEditorSaveSurvivesARestartAndResetPutsTheVanillaRowBack()
         {
-            string[] pickWolf = { "goto Mountain", "equip DevStaff", "click right", "type Wolf", "press KILL ALL", "frames 1", "press Wolf", "frames 1", "press Beast Editor — Wolf|Mtn" };
+            var pickWolf = new[] { "goto Mountain", "equip DevStaff", "click right" }.Concat(Play.Pick("Wolf")).Append("press Beast Editor — Wolf|Mtn").ToArray();
             const string Vanilla = "Wolf in Mountain: enabled True chance 100 interval 90 max 2 group 1-1 key ''";
             const string Saved = "Wolf in Mountain: enabled True chance 100 interval 90 max 2 group 1-1 key 'defeated_bonemass'";
             string dir;
