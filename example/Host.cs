@@ -45,12 +45,13 @@ namespace Example
             "ArmorBronzeLegs", "SwordBlackmetal", "AxeBlackMetal", "ShieldBlackmetal", "HelmetPadded", "ArmorPaddedCuirass", "ArmorPaddedGreaves",
             "ArmorCarapaceChest", "ArmorCarapaceLegs", "Bronze", "Iron", "Silver", "BlackMetal", "HardAntler", "Resin", "Flint",
             "TrophyWolf", "TrophyBjorn", "TrophyBjornUndead", "BjornHide", "TrophySeal", "SealHide", "SealBlubber", "CookedSealBlubber",
-            "TrophyMoose", "MooseSinew", "MooseMeat", "MooseHide", "CookedMooseMeat",
+            "TrophyMoose", "MooseSinew", "MooseMeat", "MooseHide", "CookedMooseMeat", "CapeWolf",
         };
 
         private Host(TextWriter output) { _out = output; }
 
-        public static Host Boot(string configDir, bool jotunn, bool sls, bool worldgen, TextWriter output, params string[] presets)
+        /// listed: other plug-ins the loader found, as "guid=version" (metadata only).
+        public static Host Boot(string configDir, bool jotunn, bool sls, bool worldgen, TextWriter output, string[] listed, params string[] presets)
         {
             var h = new Host(output);
             Directory.CreateDirectory(configDir);
@@ -63,6 +64,7 @@ namespace Example
             Chainloader.PluginInfos.Clear();
             // The loader lists every plug-in before any of them wakes.
             if (jotunn) Chainloader.PluginInfos["com.jotunn.jotunn"] = new PluginInfo { Metadata = new BepInPlugin("com.jotunn.jotunn", "Jotunn", "2.20.0") };
+            foreach (var l in listed ?? new string[0]) { var gv = l.Split('='); Chainloader.PluginInfos[gv[0]] = new PluginInfo { Metadata = new BepInPlugin(gv[0], gv[0], gv[1]) }; }
             if (sls) h.Load(typeof(StarLevelSystem.modules.APIReciever).Assembly);
             if (worldgen) h.Load(typeof(SyvoNorgen.WorldLife).Assembly);
             h.Plugin = (WorldPlugin)h.Load(typeof(WorldPlugin).Assembly);
@@ -101,6 +103,11 @@ namespace Example
             scene.m_prefabs.Add(playerPrefab);
             var db = world.AddComponent<ObjectDB>();
             db.m_items.AddRange(items);
+            var cape = ScriptableObject.CreateInstance<Recipe>();
+            cape.name = "Recipe_CapeWolf";
+            cape.m_item = items.First(i => i.name == "CapeWolf").GetComponent<ItemDrop>();
+            cape.m_resources = new[] { "WolfPelt", "TrophyWolf", "Silver" }.Select(n => new Piece.Requirement { m_resItem = items.First(i => i.name == n).GetComponent<ItemDrop>(), m_amount = 1 }).ToArray();
+            db.m_recipes.Add(cape);
             world.AddComponent<MessageHud>();
             world.AddComponent<EnemyHud>();
             var spawn = world.AddComponent<SpawnSystem>();
@@ -207,6 +214,8 @@ namespace Example
                     case "days": ZoneSystem.instance.AdvanceDays(int.Parse(a[1], Inv)); _out.WriteLine("day " + ZoneSystem.instance.GetDay()); break;
                     case "raid": Raid(a[1], Biome(a[2])); break;
                     case "equip": Equip(a[1]); break;
+                    case "pickup": Player.PickupPrefab(Item(a[1])); Recipes("picked up " + a[1]); break;
+                    case "loadchar": LoadChar(a.Skip(1).ToArray()); break;
                     case "unequip": Player.UnequipAllItems(); Frames(1); break;
                     case "scroll": Input.Scroll(F(a[1])); Frames(1); break;
                     case "click": Input.Press(a[1] == "right" ? KeyCode.Mouse1 : KeyCode.Mouse0); Frames(1); break;
@@ -306,9 +315,24 @@ namespace Example
                 + " interval " + rs.m_eventIntervalMin.ToString("0", Inv) + "s");
         }
 
+        private static GameObject Item(string name) => ObjectDB.instance.GetItemPrefab(name) ?? throw new ArgumentException("no item " + name);
+
+        /// The local character is loaded from its save, which knows the given items' materials.
+        private void LoadChar(string[] known)
+        {
+            var pkg = new ZPackage();
+            pkg.Write(known.Length);
+            foreach (var k in known) pkg.Write(Item(k).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            Player.Load(pkg);
+            Recipes("loaded the character");
+        }
+
+        private void Recipes(string what) => _out.WriteLine(what + "; known recipes: " + string.Join(", ", ObjectDB.instance.m_recipes
+            .Where(r => r.m_item != null && Player.IsRecipeKnown(r.m_item.m_itemData.m_shared.m_name)).Select(r => r.name)));
+
         private void Equip(string item)
         {
-            var prefab = ObjectDB.instance.GetItemPrefab(item) ?? throw new ArgumentException("no item " + item);
+            var prefab = Item(item);
             var data = Player.GetInventory().AddItem(prefab, 1);
             Player.EquipItem(data);
             Frames(1);

@@ -16,6 +16,17 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void AnEliteVariantIsClampedToItsCapOnceTheStarLevelModHasRolled()
+        {
+            using var p = new Play(sls: true, presets: "BiomeVariants.Variants=Skeleton:BlackForest:Elite Skeleton:0:0:0:0:1:1:::1:1:2::100:0");
+            p.Run("spawn Skeleton BlackForest 5", "frames 10");
+            var skeleton = Character.GetAllCharacters().Last(c => !c.IsPlayer());
+            StarLevelSystem.modules.APIReciever.UpdateCreatureLevel(skeleton, 6); // that mod's roll, after the skeleton started
+            p.Run("frames 20");
+            Assert.Equal(3, skeleton.GetLevel()); // cap 2★
+        }
+
+        [Fact]
         public void InWorldModeTheExclusionKeepsTheStarLevelModOffTheLevels()
         {
             using var p = new Play(sls: true, presets: "General.StarSystem=World");
@@ -27,20 +38,14 @@ namespace SyvoNor.Tests
         [Fact]
         public void WhenTheStarLevelModOwnsRaidsWorldRaidScalingStepsAside()
         {
-            var log = new System.Collections.Generic.List<string>();
-            System.Action<BepInEx.Logging.LogLevel, string, string> onLog = (level, source, msg) => log.Add(msg);
-            BepInEx.Logging.ManualLogSource.Logged += onLog;
-            try
+            using var log = new Logs();
+            foreach (var sls in new[] { false, true })
             {
-                foreach (var sls in new[] { false, true })
-                {
-                    using var p = new Play(sls: sls);
-                    log.Clear();
-                    p.Run("raid army_eikthyr Meadows");
-                    Assert.Equal(!sls, log.Any(l => l.Contains("(Tier 1 siege)")));
-                }
+                using var p = new Play(sls: sls);
+                log.Clear();
+                p.Run("raid army_eikthyr Meadows");
+                Assert.Equal(!sls, log.Any(l => l.Contains("(Tier 1 siege)")));
             }
-            finally { BepInEx.Logging.ManualLogSource.Logged -= onLog; }
         }
 
         [Fact]

@@ -29,6 +29,38 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void ABiomePeltMakesItsMaterialKnownWhenPickedUpAndWhenTheCharacterLoads()
+        {
+            foreach (var loaded in new[] { false, true })
+            {
+                using var p = new Play(jotunn: true);
+                var lines = loaded ? new[] { "loadchar VGM_WolfPelt_BlackForest Silver", "pickup TrophyWolf" } : new[] { "pickup TrophyWolf", "pickup Silver", "pickup VGM_WolfPelt_BlackForest" };
+                Assert.EndsWith("known recipes: Recipe_CapeWolf", p.Run(lines).Trim()); // the cape needs WolfPelt
+            }
+        }
+
+        [Fact]
+        public void AnOlderCompanionThatRegistersTheContentItselfMakesWorldStandDown()
+        {
+            using var log = new Logs();
+            var done = typeof(Content.WorldContent).GetField("_done", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            try
+            {
+                // 0.6.0 first, so the content is registered in this test process whichever test ran before
+                foreach (var (version, standsDown) in new[] { ("0.6.0", false), ("0.5.9", true) })
+                {
+                    done.SetValue(null, false); // the check runs once a game process; this boot stands for a new one
+                    log.Clear();
+                    using var p = new Play(jotunn: true, listed: new[] { "com.wrenfield.renvitrominions=" + version });
+                    Assert.Equal(standsDown, log.Any(l => l.Contains("World leaves them to it")));
+                    // standing down, World no longer counts a biome pelt as the WolfPelt the cape needs
+                    Assert.Equal(!standsDown, p.Run("pickup TrophyWolf", "pickup Silver", "pickup VGM_WolfPelt_BlackForest").Trim().EndsWith("Recipe_CapeWolf"));
+                }
+            }
+            finally { typeof(WorldPlugin).Assembly.GetType("SyvoNor.Content.MaterialAliases").GetField("Off", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false); }
+        }
+
+        [Fact]
         public void ItemNamesShowThroughTheGamesLocalizationAndAnUntranslatedTokenStaysAsItIs()
         {
             // the staff's item list is built once a game process; this boot stands for a new one

@@ -12,10 +12,10 @@ namespace SyvoNor.Tests
         public readonly Host Host;
         private readonly StringWriter _out = new StringWriter();
 
-        public Play(string dir = null, bool jotunn = false, bool sls = false, bool worldgen = false, params string[] presets)
+        public Play(string dir = null, bool jotunn = false, bool sls = false, bool worldgen = false, string[] listed = null, params string[] presets)
         {
             Dir = dir ?? Path.Combine(Path.GetTempPath(), "syvonor-" + Guid.NewGuid().ToString("N"));
-            Host = Host.Boot(Dir, jotunn, sls, worldgen, _out, presets);
+            Host = Host.Boot(Dir, jotunn, sls, worldgen, _out, listed, presets);
         }
 
         public string Run(params string[] lines)
@@ -29,5 +29,13 @@ namespace SyvoNor.Tests
         public static string[] Pick(string creature) => new[] { "type " + creature, "press KILL ALL", "frames 1", "press " + creature, "frames 1" };
 
         public void Dispose() => Host.Dispose();
+    }
+
+    /// The plug-in's log lines while it is alive (the loader's log, not the host's printout).
+    public sealed class Logs : System.Collections.Generic.List<string>, IDisposable
+    {
+        public Logs() { BepInEx.Logging.ManualLogSource.Logged += OnLog; }
+        private void OnLog(BepInEx.Logging.LogLevel level, string source, string msg) => Add(msg);
+        public void Dispose() => BepInEx.Logging.ManualLogSource.Logged -= OnLog;
     }
 }

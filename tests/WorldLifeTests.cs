@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using BepInEx.Logging;
 using Xunit;
 
 namespace SyvoNor.Tests
@@ -14,24 +11,18 @@ namespace SyvoNor.Tests
         [Fact]
         public void LinkedGeneratorGetsTheHerdKindsAndItsChangedScalarIsFollowed()
         {
-            var log = new List<string>();
-            Action<LogLevel, string, string> onLog = (level, source, msg) => log.Add(msg);
-            ManualLogSource.Logged += onLog;
-            try
+            using var log = new Logs();
+            NewProcess();
+            using (var p = new Play(jotunn: true, worldgen: true))
             {
-                NewProcess();
-                using (var p = new Play(jotunn: true, worldgen: true))
-                {
-                    Assert.Equal("herd", SyvoNorgen.WorldLife.Kind("GM_MooseMeadow"));
-                    Assert.Contains(log, l => l.Contains("linked to"));
-                    p.Run("worldlife herd 2");
-                    Assert.Contains(log, l => l.Contains("herd x2"));
-                }
-                log.Clear();
-                NewProcess();
-                using (new Play(jotunn: true)) Assert.Contains(log, l => l.Contains("not installed: own config"));
+                Assert.Equal("herd", SyvoNorgen.WorldLife.Kind("GM_MooseMeadow"));
+                Assert.Contains(log, l => l.Contains("linked to"));
+                p.Run("worldlife herd 2");
+                Assert.Contains(log, l => l.Contains("herd x2"));
             }
-            finally { ManualLogSource.Logged -= onLog; }
+            log.Clear();
+            NewProcess();
+            using (new Play(jotunn: true)) Assert.Contains(log, l => l.Contains("not installed: own config"));
         }
     }
 }

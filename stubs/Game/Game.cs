@@ -587,7 +587,11 @@ public class Player : Humanoid
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnSpawned() { m_localPlayer = this; }
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Load(ZPackage pkg) { }
+    public void Load(ZPackage pkg)
+    {
+        // The saved character's known materials: a count, then their name tokens.
+        for (int n = pkg.ReadInt(); n > 0; n--) m_knownMaterial.Add(pkg.ReadString());
+    }
     public float GetStamina() => m_stamina;
     public float GetMaxStamina() => m_maxStamina;
     public void UseStamina(float v) { m_stamina = Mathf.Max(0f, m_stamina - v); }
