@@ -40,7 +40,7 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
-        public void AnOlderCompanionThatRegistersTheContentItselfMakesWorldStandDown()
+        public void ContentStandsDownForAnOlderCompanionThatRegistersItAndWithoutTheContentLibrary()
         {
             using var log = new Logs();
             var done = typeof(Content.WorldContent).GetField("_done", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
@@ -56,6 +56,8 @@ namespace SyvoNor.Tests
                     // standing down, World no longer counts a biome pelt as the WolfPelt the cape needs
                     Assert.Equal(!standsDown, p.Run("pickup TrophyWolf", "pickup Silver", "pickup VGM_WolfPelt_BlackForest").Trim().EndsWith("Recipe_CapeWolf"));
                 }
+                log.Clear();
+                using (new Play()) Assert.Contains(log, l => l.Contains("Jotunn not installed")); // no content library: it starts, content off
             }
             finally { typeof(WorldPlugin).Assembly.GetType("SyvoNor.Content.MaterialAliases").GetField("Off", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false); }
         }
