@@ -43,13 +43,12 @@ namespace SyvoNor.Tests
         public void ContentStandsDownForAnOlderCompanionThatRegistersItAndWithoutTheContentLibrary()
         {
             using var log = new Logs();
-            var done = typeof(Content.WorldContent).GetField("_done", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
             try
             {
                 // 0.6.0 first, so the content is registered in this test process whichever test ran before
                 foreach (var (version, standsDown) in new[] { ("0.6.0", false), ("0.5.9", true) })
                 {
-                    done.SetValue(null, false); // the check runs once a game process; this boot stands for a new one
+                    Play.SetStatic("SyvoNor.Content.WorldContent", "_done", false); // the check runs once a game process; this boot stands for a new one
                     log.Clear();
                     using var p = new Play(jotunn: true, listed: new[] { "com.wrenfield.renvitrominions=" + version });
                     Assert.Equal(standsDown, log.Any(l => l.Contains("World leaves them to it")));
@@ -59,14 +58,14 @@ namespace SyvoNor.Tests
                 log.Clear();
                 using (new Play()) Assert.Contains(log, l => l.Contains("Jotunn not installed")); // no content library: it starts, content off
             }
-            finally { typeof(WorldPlugin).Assembly.GetType("SyvoNor.Content.MaterialAliases").GetField("Off", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false); }
+            finally { Play.SetStatic("SyvoNor.Content.MaterialAliases", "Off", false); }
         }
 
         [Fact]
         public void ItemNamesShowThroughTheGamesLocalizationAndAnUntranslatedTokenStaysAsItIs()
         {
             // the staff's item list is built once a game process; this boot stands for a new one
-            typeof(WorldPlugin).Assembly.GetType("SyvoNor.DevStaff").GetField("_itemList", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Play.SetStatic("SyvoNor.DevStaff", "_itemList", null);
             using var p = new Play(jotunn: true, presets: "Dev.DevStaffEnabled=true");
             p.Run("equip DevStaff", "click right");
             p.Run(Play.Pick("Wolf"));

@@ -43,7 +43,7 @@ namespace SyvoNor.Tests
         [Fact]
         public void TierRollKeepsToMaxStarSkipsBadWeightsAndCapsTheTilt()
         {
-            using (var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,0,0,100", "CreatureLeveling.StarCurveVersion=2", "CreatureLeveling.MaxStar=2" }))
+            using (var p = new Play(presets: ForcedTier3And("CreatureLeveling.MaxStar=2")))
                 Assert.Contains("c1: Troll star 0 ", p.Run("spawn Troll BlackForest 5"));
             using (var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,x,100", "CreatureLeveling.StarCurveVersion=2" }))
                 Assert.Contains("c1: Troll star 1 ", p.Run("spawn Troll BlackForest 5"));

@@ -5,8 +5,7 @@ namespace SyvoNor.Tests
     public class WorldLifeTests
     {
         // The link is looked up once a game process; each boot here stands for a new process.
-        static void NewProcess() => typeof(WorldPlugin).Assembly.GetType("SyvoNor.Content.WorldLifeLink")
-            .GetField("_tried", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+        static void NewProcess() => Play.SetStatic("SyvoNor.Content.WorldLifeLink", "_tried", false);
 
         [Fact]
         public void LinkedGeneratorGetsTheHerdKindsAndItsChangedScalarIsFollowed()
