@@ -69,6 +69,16 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void EachCreatureDropsFromItsOwnTable()
+        {
+            using var p = new Play(presets: ForcedTier3And("CreatureGear.GearDropChance=1", "CreatureGear.EquippedDropChance=0", "CreatureGear.GoldPerStar=0"));
+            foreach (var id in new[] { "c1", "c2" })
+                Assert.Matches("drops: Entrails x5, \\w+ x1, ShieldBanded x1\\r?\\n", p.Run("spawn Draugr Meadows 5", "kill " + id));
+            p.Run("set CreatureLeveling TierWeights 100,0,0,0");
+            Assert.Matches("drops: Entrails x1\\r?\\n", p.Run("spawn Draugr Meadows 5", "kill c3"));
+        }
+
+        [Fact]
         public void StarsAboveTwoGetExtendedLooksAndExtraHudPips()
         {
             using var p = new Play(presets: new[] { "CreatureLeveling.TierWeights=0,0,0,0,0,100", "CreatureLeveling.StarCurveVersion=2" });

@@ -5,6 +5,6 @@ using UnityEngine;
 
 public class CookingStation : MonoBehaviour
 {
-    public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
+    [System.Serializable] public class ItemConversion { public ItemDrop m_from; public ItemDrop m_to; public float m_cookTime = 10f; }
     public List<ItemConversion> m_conversion = new List<ItemConversion>();
 }

@@ -230,6 +230,7 @@ public class HitData
     public float GetTotalDamage() => m_damage.GetTotalDamage();
 }
 
+[Serializable]
 public class EffectList
 {
     [Serializable] public class EffectData { public GameObject m_prefab; public bool m_enabled = true; }
@@ -238,6 +239,7 @@ public class EffectList
         => m_effectPrefabs.Where(e => e.m_enabled && e.m_prefab).Select(e => UnityEngine.Object.Instantiate(e.m_prefab, pos, rot)).ToArray();
 }
 
+[Serializable]
 public class Attack
 {
     public float m_attackStamina, m_attackEitr, m_attackHealth;
@@ -257,6 +259,7 @@ public class Recipe : ScriptableObject
 
 public class Piece : MonoBehaviour
 {
+    [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
@@ -268,9 +271,11 @@ public class Piece : MonoBehaviour
 
 public class ItemDrop : MonoBehaviour
 {
+    [Serializable]
     public class ItemData
     {
         public enum ItemType { None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands, Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable }
+        [Serializable]
         public class SharedData
         {
             public string m_name = "";

@@ -55,55 +55,7 @@ namespace Jotunn.Managers
             if (!_holder) { _holder = new GameObject("JotunnPrefabs"); _holder.SetActive(false); UnityEngine.Object.DontDestroyOnLoad(_holder); }
             var clone = UnityEngine.Object.Instantiate(prefab, _holder.transform);
             clone.name = name;
-            var seen = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
-            foreach (var c in clone.GetComponentsInChildren<Component>(true)) if (!(c is Transform)) CopyData(c, seen);
             return clone;
-        }
-
-        /// Unity's Instantiate copies a component's plain data (ItemData, SharedData, EffectList,
-        /// arrays, lists); the stand-in copies member-wise, so the clone would share them with the
-        /// vanilla prefab. This gives the clone its own copies; references to engine objects stay.
-        private static void CopyData(object o, Dictionary<object, object> seen)
-        {
-            for (var t = o.GetType(); t != null && t != typeof(UnityEngine.Object) && t != typeof(object); t = t.BaseType)
-                foreach (var f in t.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public
-                                               | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
-                {
-                    if (f.IsInitOnly && f.FieldType.IsValueType) continue;
-                    if (f.Name.Contains("gameObject") || f.Name == "routines") continue;
-                    var v = f.GetValue(o);
-                    var nv = Copy(v, seen);
-                    if (!ReferenceEquals(v, nv)) f.SetValue(o, nv);
-                }
-        }
-        private static object Copy(object v, Dictionary<object, object> seen)
-        {
-            if (v == null || v is string || v is UnityEngine.Object || v is Delegate || v is Type || v is System.Reflection.MemberInfo || v.GetType().IsValueType) return v;
-            if (seen.TryGetValue(v, out var done)) return done;
-            object n;
-            if (v is Array a)
-            {
-                var arr = (Array)a.Clone(); seen[v] = arr;
-                for (int i = 0; i < arr.Length; i++) arr.SetValue(Copy(arr.GetValue(i), seen), i);
-                return arr;
-            }
-            if (v is System.Collections.IList l && v.GetType().IsGenericType)
-            {
-                var nl = (System.Collections.IList)Activator.CreateInstance(v.GetType()); seen[v] = nl;
-                foreach (var e in l) nl.Add(Copy(e, seen));
-                return nl;
-            }
-            if (v is System.Collections.IDictionary d && v.GetType().IsGenericType)
-            {
-                var nd = (System.Collections.IDictionary)Activator.CreateInstance(v.GetType()); seen[v] = nd;
-                foreach (System.Collections.DictionaryEntry e in d) nd[e.Key] = Copy(e.Value, seen);
-                return nd;
-            }
-            if (v is System.Collections.IEnumerable) return v;
-            n = AccessTools.Method(typeof(object), "MemberwiseClone").Invoke(v, null);
-            seen[v] = n;
-            CopyData(n, seen);
-            return n;
         }
 
         /// Registers the prefab into ZNetScene (now if it is awake, and on every later ZNetScene.Awake).

@@ -1,5 +1,5 @@
 // Plain stand-in for the Unity engine (not rebuilt): objects, game objects, components and the frame loop,
-// with only the members this project calls. Instantiate copies components; Awake runs at once, Start on the next frame.
+// with only the members this project calls. Instantiate copies components and their serialized data; Awake runs at once, Start on the next frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -51,6 +51,7 @@ namespace UnityEngine
             if (original is Component c) { var copy = c.gameObject.Copy(parent); copy.name = c.gameObject.name + "(Clone)"; copy.Wake(); return copy.GetComponent(c.GetType()); }
             var o = (Object)original.MemberwiseClone();
             o.Renew();
+            GameObject.CopyData(o, new Dictionary<object, object>(ReferenceEqualityComparer.Instance));
             return o;
         }
         internal void Renew() { typeof(Object).GetField("_id", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, ++_nextId); }
@@ -147,13 +148,13 @@ namespace UnityEngine
             if (!was && activeInHierarchy) Wake();
         }
 
-        /// Copies this object and its children; each component is a member-wise copy whose
-        /// references to parts of the source (its objects and components) point at the copy's parts.
+        /// Copies this object and its children; each component is a member-wise copy that owns its
+        /// serialized data, and whose references to parts of the source point at the copy's parts.
         internal GameObject Copy(Transform parent)
         {
-            var map = new Dictionary<object, object>();
+            var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             var copy = CopyTree(this, parent, map);
-            foreach (var c in map.Values.OfType<Component>().ToList()) Remap(c, map);
+            foreach (var c in map.Values.OfType<Component>().ToList()) CopyData(c, map);
             return copy;
         }
         private static GameObject CopyTree(GameObject src, Transform parent, Dictionary<object, object> map)
@@ -173,15 +174,46 @@ namespace UnityEngine
             foreach (var ch in src.transform.children) CopyTree(ch.gameObject, g.transform, map);
             return g;
         }
-        private static void Remap(Component c, Dictionary<object, object> map)
+        /// As Unity's Instantiate: each copy gets its own lists, arrays, dictionaries and [Serializable]
+        /// objects; references to engine objects stay shared unless they are parts of the copied tree.
+        internal static void CopyData(object o, Dictionary<object, object> map)
         {
-            for (var t = c.GetType(); t != null && t != typeof(Object); t = t.BaseType)
+            for (var t = o.GetType(); t != null && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     if (f.FieldType.IsValueType || f.Name == "gameObject" || f.Name == "parentT" || f.Name == "children") continue;
-                    var v = f.GetValue(c);
-                    if (v != null && map.TryGetValue(v, out var nv)) f.SetValue(c, nv);
+                    var v = f.GetValue(o);
+                    var nv = CopyValue(v, map);
+                    if (!ReferenceEquals(v, nv)) f.SetValue(o, nv);
                 }
+        }
+        private static object CopyValue(object v, Dictionary<object, object> map)
+        {
+            if (v == null || v is string || v is Delegate || v.GetType().IsValueType) return v;
+            if (map.TryGetValue(v, out var done)) return done;
+            if (v is Object) return v;
+            if (v is Array a)
+            {
+                var arr = (Array)a.Clone(); map[v] = arr;
+                for (int i = 0; i < arr.Length; i++) arr.SetValue(CopyValue(arr.GetValue(i), map), i);
+                return arr;
+            }
+            if (v is IList l && v.GetType().IsGenericType)
+            {
+                var nl = (IList)Activator.CreateInstance(v.GetType()); map[v] = nl;
+                foreach (var e in l) nl.Add(CopyValue(e, map));
+                return nl;
+            }
+            if (v is IDictionary d && v.GetType().IsGenericType)
+            {
+                var nd = (IDictionary)Activator.CreateInstance(v.GetType()); map[v] = nd;
+                foreach (DictionaryEntry e in d) nd[e.Key] = CopyValue(e.Value, map);
+                return nd;
+            }
+            if (v is IEnumerable || !v.GetType().IsDefined(typeof(SerializableAttribute), false)) return v;
+            var n = v.GetType().GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(v, null); map[v] = n;
+            CopyData(n, map);
+            return n;
         }
         /// Runs Awake on the not yet awake, active objects of this tree and queues their Start.
         internal void Wake()
