@@ -50,8 +50,8 @@ namespace Example
 
         private Host(TextWriter output) { _out = output; }
 
-        /// listed: other plug-ins the loader found, as "guid=version" (metadata only).
-        public static Host Boot(string configDir, bool jotunn, bool sls, bool worldgen, TextWriter output, string[] listed, params string[] presets)
+        /// listed: other plug-ins the loader found, as "guid=version" (metadata only); keys: global keys the world already holds.
+        public static Host Boot(string configDir, bool jotunn, bool sls, bool worldgen, TextWriter output, string[] listed, string[] keys, params string[] presets)
         {
             var h = new Host(output);
             Directory.CreateDirectory(configDir);
@@ -68,7 +68,7 @@ namespace Example
             if (sls) h.Load(typeof(StarLevelSystem.modules.APIReciever).Assembly);
             if (worldgen) h.Load(typeof(SyvoNorgen.WorldLife).Assembly);
             h.Plugin = (WorldPlugin)h.Load(typeof(WorldPlugin).Assembly);
-            h.StartGame();
+            h.StartGame(keys ?? new string[0]);
             return h;
         }
 
@@ -86,7 +86,7 @@ namespace Example
         private GameObject Keep(GameObject g) { _scene.Add(g); return g; }
 
         /// The game's startup path: main menu, then the world scene's systems, then the local player.
-        private void StartGame()
+        private void StartGame(string[] keys)
         {
             Keep(new GameObject("FejdStartup")).AddComponent<FejdStartup>();
             _prefabs = Keep(new GameObject("prefabs"));
@@ -120,6 +120,7 @@ namespace Example
             world.AddComponent<Game>();
             world.SetActive(true);
             Loop.RunStarts();
+            foreach (var k in keys) zs.SetGlobalKey(k); // a world played before: its saved keys are loaded before the player spawns
             db.CopyOtherDB(db);
             var cam = Keep(new GameObject("Main Camera", typeof(Camera)));
             cam.AddComponent<GameCamera>();
@@ -308,6 +309,7 @@ namespace Example
         private void Raid(string name, Heightmap.Biome biome)
         {
             var rs = RandEventSystem.instance;
+            if (!rs.m_events.Any(e => e.m_name == name)) throw new ArgumentException("no raid " + name);
             rs.StartRandomEvent(name, Center(biome));
             var active = rs.GetActiveEvent();
             _out.WriteLine("raid " + active.m_name + " duration " + active.m_duration.ToString("0", Inv) + "s max spawned "

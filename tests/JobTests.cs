@@ -21,6 +21,15 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void AWorldPlayedBeforeIsSeededFromItsVanillaBossKeysOnce()
+        {
+            using (var p = new Play(keys: new[] { "defeated_eikthyr", "defeated_gdking" }))
+                Assert.Contains("keys: defeated_eikthyr, defeated_gdking, rpg_bk_blackforest_1, rpg_bk_meadows_1, rpg_gd_2, rpg_seeded", p.Run("keys"));
+            using (var p = new Play(keys: new[] { "defeated_eikthyr" }, presets: "CreatureLeveling.SeedFromVanillaBosses=false"))
+                Assert.Matches("keys: defeated_eikthyr\\r?\\n", p.Run("keys"));
+        }
+
+        [Fact]
         public void LocalPlayerLevelIsPublishedToItsZdo()
         {
             using var p = new Play();

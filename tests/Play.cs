@@ -12,10 +12,10 @@ namespace SyvoNor.Tests
         public readonly Host Host;
         private readonly StringWriter _out = new StringWriter();
 
-        public Play(string dir = null, bool jotunn = false, bool sls = false, bool worldgen = false, string[] listed = null, params string[] presets)
+        public Play(string dir = null, bool jotunn = false, bool sls = false, bool worldgen = false, string[] listed = null, string[] keys = null, params string[] presets)
         {
             Dir = dir ?? Path.Combine(Path.GetTempPath(), "syvonor-" + Guid.NewGuid().ToString("N"));
-            Host = Host.Boot(Dir, jotunn, sls, worldgen, _out, listed, presets);
+            Host = Host.Boot(Dir, jotunn, sls, worldgen, _out, listed, keys, presets);
         }
 
         public string Run(params string[] lines)
