@@ -315,19 +315,19 @@ namespace SyvoNor
                 var v = new V { prefab = f[0].Trim(), biome = biome, name = f[2].Trim(), scale = 1f };
                 // An empty or unparseable number leaves 0. Later code reads 0 as "unset":
                 // hpMultCfg 0 means full HP, and dmgMult 0 means the size alone drives damage.
-                if (f.Length > 3) float.TryParse(f[3], out v.hue);
-                if (f.Length > 4) float.TryParse(f[4], out v.sat);
-                if (f.Length > 5) float.TryParse(f[5], out v.val);
-                if (f.Length > 6) float.TryParse(f[6], out v.tierBright);
-                if (f.Length > 7) float.TryParse(f[7], out v.hpMultCfg);
+                if (f.Length > 3) float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out v.hue);
+                if (f.Length > 4) float.TryParse(f[4], NumberStyles.Float, CultureInfo.InvariantCulture, out v.sat);
+                if (f.Length > 5) float.TryParse(f[5], NumberStyles.Float, CultureInfo.InvariantCulture, out v.val);
+                if (f.Length > 6) float.TryParse(f[6], NumberStyles.Float, CultureInfo.InvariantCulture, out v.tierBright);
+                if (f.Length > 7) float.TryParse(f[7], NumberStyles.Float, CultureInfo.InvariantCulture, out v.hpMultCfg);
                 // Only a positive scale replaces the default 1, so a blank field, 0 or a negative
                 // value keeps normal size.
-                if (f.Length > 8 && float.TryParse(f[8], out var sc) && sc > 0f) v.scale = sc;
+                if (f.Length > 8 && float.TryParse(f[8], NumberStyles.Float, CultureInfo.InvariantCulture, out var sc) && sc > 0f) v.scale = sc;
                 // Lower-cased so that comparisons with "melee" or "frost" and lookups in
                 // _breathProj do not depend on the case written in the row.
                 if (f.Length > 9) v.breath = f[9].Trim().ToLowerInvariant();
                 if (f.Length > 10) v.parts = ParseParts(f[10]);
-                if (f.Length > 11) float.TryParse(f[11], out v.dmgMult);
+                if (f.Length > 11) float.TryParse(f[11], NumberStyles.Float, CultureInfo.InvariantCulture, out v.dmgMult);
                 // Set before field 13 is read, so short rows and unparseable caps both end up at
                 // 10.
                 v.starCap = 10;
@@ -862,7 +862,7 @@ namespace SyvoNor
                 if (f.Length < 6) continue;
                 if (!Enum.TryParse(f[1].Trim(), true, out Heightmap.Biome biome)) continue;
                 var d = new DropDef { prefab = f[2].Trim() };
-                int.TryParse(f[3], out d.min); int.TryParse(f[4], out d.max); float.TryParse(f[5], out d.chance);
+                int.TryParse(f[3], out d.min); int.TryParse(f[4], out d.max); float.TryParse(f[5], NumberStyles.Float, CultureInfo.InvariantCulture, out d.chance);
                 _drops[f[0].Trim() + ":" + biome.ToString()] = d;
             }
         }
@@ -1084,7 +1084,7 @@ namespace SyvoNor
                     // Drops with fewer than four fields or an empty item name are skipped.
                     if (g.Length < 4 || g[0].Length == 0) continue;
                     var r = new DropRow { prefab = g[0].Trim() };
-                    int.TryParse(g[1], out r.min); int.TryParse(g[2], out r.max); float.TryParse(g[3], out r.chance);
+                    int.TryParse(g[1], out r.min); int.TryParse(g[2], out r.max); float.TryParse(g[3], NumberStyles.Float, CultureInfo.InvariantCulture, out r.chance);
                     r.cap = r.max;
                     if (g.Length > 4) int.TryParse(g[4], out r.cap);
                     if (g.Length > 5) r.inheritName = g[5].Trim() == "1";
@@ -1118,7 +1118,7 @@ namespace SyvoNor
                 {
                     if (!firstr) rows += "|";
                     firstr = false;
-                    rows += r.prefab + "," + r.min + "," + r.max + "," + r.chance + "," + r.cap + "," + (r.inheritName ? "1" : "0") + "," + San(r.customName);
+                    rows += r.prefab + "," + r.min + "," + r.max + "," + r.chance.ToString(CultureInfo.InvariantCulture) + "," + r.cap + "," + (r.inheritName ? "1" : "0") + "," + San(r.customName);
                 }
                 blob += kv.Key + ":" + rows;
             }
@@ -1452,11 +1452,11 @@ namespace SyvoNor
                 var f = item.Split(',');
                 if (f.Length < 4 || f[0].Length == 0) continue;
                 var p = new PartTint();
-                float.TryParse(f[1], out p.hue); float.TryParse(f[2], out p.sat); float.TryParse(f[3], out p.val);
+                float.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out p.hue); float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out p.sat); float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out p.val);
                 // Emission turns on only when the fifth field holds at least six hex digits that
                 // parse.
                 if (f.Length > 4 && f[4].Length >= 6 && TryHexToColor(f[4], out var ec)) { p.emit = true; p.emColor = ec; }
-                if (f.Length > 5) float.TryParse(f[5], out p.emStr);
+                if (f.Length > 5) float.TryParse(f[5], NumberStyles.Float, CultureInfo.InvariantCulture, out p.emStr);
                 res[f[0].Trim()] = p;
             }
             return res.Count > 0 ? res : null;
@@ -1476,7 +1476,7 @@ namespace SyvoNor
                 if (!first) s += "~";
                 first = false;
                 string hex = p.emit ? ColorToHex(p.emColor) : "";
-                s += PartKey(kv.Key) + "," + p.hue + "," + p.sat + "," + p.val + "," + hex + "," + p.emStr;
+                s += PartKey(kv.Key) + "," + p.hue.ToString(CultureInfo.InvariantCulture) + "," + p.sat.ToString(CultureInfo.InvariantCulture) + "," + p.val.ToString(CultureInfo.InvariantCulture) + "," + hex + "," + p.emStr.ToString(CultureInfo.InvariantCulture);
             }
             return s;
         }
@@ -1508,7 +1508,7 @@ namespace SyvoNor
                 if (i > 0) s += ";";
                 // Chance uses the invariant culture with up to three decimals, for example 5
                 // becomes "5"; starCap falls back to 10.
-                s += v.prefab + ":" + v.biome.ToString() + ":" + v.name + ":" + v.hue + ":" + v.sat + ":" + v.val + ":" + v.tierBright + ":" + v.hpMultCfg + ":" + v.scale + ":" + v.breath + ":" + SerializeParts(v.parts) + ":" + v.dmgMult + ":" + v.mode + ":" + (v.starCap > 0 ? v.starCap : 10) + ":" + v.projectile + ":" + v.chance.ToString("0.###", CultureInfo.InvariantCulture) + ":" + (v.naturalOnly ? "1" : "0") + (string.IsNullOrEmpty(v.mods) && string.IsNullOrEmpty(v.elem) && string.IsNullOrEmpty(v.look) ? "" : ":" + v.mods + ":" + v.elem)
+                s += v.prefab + ":" + v.biome.ToString() + ":" + v.name + ":" + v.hue.ToString(CultureInfo.InvariantCulture) + ":" + v.sat.ToString(CultureInfo.InvariantCulture) + ":" + v.val.ToString(CultureInfo.InvariantCulture) + ":" + v.tierBright.ToString(CultureInfo.InvariantCulture) + ":" + v.hpMultCfg.ToString(CultureInfo.InvariantCulture) + ":" + v.scale.ToString(CultureInfo.InvariantCulture) + ":" + v.breath + ":" + SerializeParts(v.parts) + ":" + v.dmgMult.ToString(CultureInfo.InvariantCulture) + ":" + v.mode + ":" + (v.starCap > 0 ? v.starCap : 10) + ":" + v.projectile + ":" + v.chance.ToString("0.###", CultureInfo.InvariantCulture) + ":" + (v.naturalOnly ? "1" : "0") + (string.IsNullOrEmpty(v.mods) && string.IsNullOrEmpty(v.elem) && string.IsNullOrEmpty(v.look) ? "" : ":" + v.mods + ":" + v.elem)
                     + (string.IsNullOrEmpty(v.look) ? "" : ":" + v.look);
             }
             if (Variants != null) Variants.Value = s;

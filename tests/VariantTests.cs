@@ -54,6 +54,26 @@ namespace SyvoNor.Tests
         }
 
         [Fact]
+        public void RuleNumbersReadAndSaveTheSameOnACommaDecimalSystem()
+        {
+            var was = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                using var p = new Play(presets: new[] { "Dev.DevStaffEnabled=true", OwnRules, "BiomeVariants.Variants=Wolf:Meadows:Half Wolf:0:0:0:0:0.5:1:::1:0:10::100:0" });
+                Assert.Contains("'Half Wolf' HP 40/40", p.Run("spawn Wolf Meadows 5", "frames 200", "show"));
+                p.Run("equip DevStaff", "click right");
+                p.Run(Play.Pick("Wolf"));
+                p.Run("press Beast Editor — Wolf|Mead", "press Beast Editor — Wolf|SAVE");
+                p.Run("press Drop Editor — Wolf|+ add drop", "press Drop Editor — Wolf|$item_coins", "press Drop Editor — Wolf|SAVE DROPS");
+                var cfg = p.Run("config BiomeVariants");
+                Assert.Contains("Variants = Wolf:Meadows:Half Wolf:0:0:0:0:0.5:1:", cfg);
+                Assert.Contains("|Coins,1,1,0.5,1,1,", cfg);
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = was; }
+        }
+
+        [Fact]
         public void GearAndDropEditorsSaveWhatTheBiomesCreaturesGet()
         {
             using var p = new Play(presets: "Dev.DevStaffEnabled=true");
