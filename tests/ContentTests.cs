@@ -26,6 +26,14 @@ namespace SyvoNor.Tests
             Assert.True(p.Host.Player.HaveRequirements(cost, 1));
             p.Host.Player.ConsumeResources(cost, 1);
             Assert.DoesNotContain(inv.GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "VGM_WolfPelt_BlackForest");
+
+            // an upgrade to quality 2 at 2 per level takes the one wolf pelt and one biome pelt
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("WolfPelt"), 1);
+            inv.AddItem(ObjectDB.instance.GetItemPrefab("VGM_WolfPelt_BlackForest"), 2);
+            cost[0].m_amountPerLevel = 2;
+            p.Host.Player.ConsumeResources(cost, 2);
+            Assert.Equal(1, inv.CountItems(wolfPelt));
+            Assert.DoesNotContain(inv.GetAllItems(), i => i.m_dropPrefab != null && i.m_dropPrefab.name == "WolfPelt");
         }
 
         [Fact]

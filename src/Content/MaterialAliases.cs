@@ -220,7 +220,10 @@ namespace SyvoNor.Content
                         int have; try { have = inv.CountItems(bn, -1, true); }
                         finally { _guard--; }
                         if (have >= need) continue;
-                        int baseTake = have / per * per; // whole crafts only: remainder covered by aliases, vanilla pass abates the base
+                        // At an upgrade (qualityLevel 2 or more) vanilla takes m_amountPerLevel ×
+                        // (qualityLevel - 1) per craft, so the base part goes in steps of that many.
+                        int unit = per * Math.Max(1, qualityLevel - 1);
+                        int baseTake = have / unit * unit; // whole crafts only: remainder covered by aliases, vanilla pass abates the base
                         int rest = need - baseTake;
                         _guard++;
                         try
@@ -248,7 +251,7 @@ namespace SyvoNor.Content
                         // copy is shallow.
                         var baseOnly = (Piece.Requirement)Clone.Invoke(r, null);
                         baseOnly.m_amount = baseTake / per;
-                        baseOnly.m_amountPerLevel = 0;
+                        baseOnly.m_amountPerLevel = baseTake / unit;
                         copy[i] = baseOnly;
                     }
                     // Assigning the ref parameter makes the original method, and any later
