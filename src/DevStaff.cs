@@ -651,10 +651,15 @@ namespace SyvoNor
                 // it.
                 GameObject src = ZNetScene.instance?.GetPrefab(creature);
                 if (src == null) return null;
-                GameObject g = UnityEngine.Object.Instantiate(src);
+                // The prefab is inactive while it is copied, so no component of the copy wakes
+                // (and registers a network object) before it is removed; the copy is reactivated
+                // at the end.
+                bool wasActive = src.activeSelf;
+                src.SetActive(false);
+                GameObject g;
+                try { g = UnityEngine.Object.Instantiate(src); }
+                finally { src.SetActive(wasActive); }
                 g.name = "DevStaffGhost";
-                // The copy is kept inactive while its components are removed and reactivated at
-                // the end.
                 g.SetActive(false);
                 // Strip the clone's behaviours; Character goes last, after everything else.
                 List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
@@ -913,9 +918,9 @@ namespace SyvoNor
             // Called first so _sources exists before the source chips are drawn.
             List();
             GUILayout.BeginHorizontal();
-            // Clears all three caches; _sel is kept, so after the rebuild at the List call below
-            // it indexes the new list.
-            if (GUILayout.Button("Refresh list", GUILayout.Width(96))) { _list = null; _biomeMap = null; _sources = null; }
+            // Clears all three caches; _sel is set to the same creature's place in the rebuilt
+            // list, so the ghost and the loaded editor values still belong to it.
+            if (GUILayout.Button("Refresh list", GUILayout.Width(96))) { string cur = Sel(); _list = null; _biomeMap = null; _sources = null; _sel = Mathf.Max(0, List().IndexOf(cur)); }
             _confirmReset = GUILayout.Toggle(_confirmReset, "arm", GUILayout.Width(48));
             // Greys out the reset button until "arm" is ticked.
             GUI.enabled = _confirmReset;

@@ -130,14 +130,23 @@ namespace SyvoNor.Tests
         {
             using (var off = new Play())
                 Assert.Contains("error: no item DevStaff", off.Run("equip DevStaff"));
+            // the preview ghosts are built once a game process; this boot stands for a new one
+            ((System.Collections.IDictionary)typeof(WorldPlugin).Assembly.GetType("SyvoNor.DevStaff").GetField("_ghostCache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
             using var p = new Play(presets: "Dev.DevStaffEnabled=true");
-            Assert.Contains("god mode True", p.Run("equip DevStaff"));
+            Assert.Contains("god mode True", p.Run("equip DevStaff", "spawn Boar Meadows 5"));
             // the wheel's pick is static, so it goes on from wherever an earlier test left it
-            var picked = System.Text.RegularExpressions.Regex.Match(p.Run("scroll 1", "click left"), "Dev Staff: spawned (\\w+)").Groups[1].Value;
+            var picked = System.Text.RegularExpressions.Regex.Match(p.Run("scroll 1", "spawn Boar Meadows 5", "click left"), "Dev Staff: spawned (\\w+)").Groups[1].Value;
             Assert.NotEmpty(picked);
+            // the pick's preview ghost wakes no network object of its own
+            Assert.Equal(p.Host.Creatures["c1"].GetZDOID().ID + 1, p.Host.Creatures["c2"].GetZDOID().ID);
             var gui = p.Run("click right", "gui");
             Assert.Contains("[window] Beast Editor — " + picked, gui);
             Assert.Contains("[window] Spawn Editor — " + picked, gui);
+            // Refresh list keeps the pick when a new spawn row moves the boss up to its biome's creatures
+            p.Run("goto Meadows");
+            p.Run(Play.Pick("Eikthyr"));
+            p.Run("press Spawn Editor — Eikthyr|SAVE SPAWN", "press Creatures|Refresh list");
+            Assert.Contains("[window] Beast Editor — Eikthyr", p.Run("gui"));
         }
         [Fact]
         public void ForcedTierLevelsGearsNamesAndMultipliesLoot()
