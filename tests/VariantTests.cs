@@ -60,7 +60,7 @@ namespace SyvoNor.Tests
             System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
             try
             {
-                using var p = new Play(presets: new[] { "Dev.DevStaffEnabled=true", OwnRules, "BiomeVariants.Variants=Wolf:Meadows:Half Wolf:0:0:0:0:0.5:1:::1:0:10::100:0" });
+                using var p = new Play(presets: new[] { "Dev.DevStaffEnabled=true", "CreatureLeveling.TierWeights=100,0,0,0", "CreatureLeveling.StarCurveVersion=2", OwnRules, "BiomeVariants.Variants=Wolf:Meadows:Half Wolf:0:0:0:0:0.5:1:::1:0:10::100:0" });
                 Assert.Contains("'Half Wolf' HP 40/40", p.Run("spawn Wolf Meadows 5", "frames 200", "show"));
                 p.Run("equip DevStaff", "click right");
                 p.Run(Play.Pick("Wolf"));
