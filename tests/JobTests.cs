@@ -131,7 +131,7 @@ namespace SyvoNor.Tests
             using (var off = new Play())
                 Assert.Contains("error: no item DevStaff", off.Run("equip DevStaff"));
             // the preview ghosts are built once a game process; this boot stands for a new one
-            ((System.Collections.IDictionary)typeof(WorldPlugin).Assembly.GetType("SyvoNor.DevStaff").GetField("_ghostCache", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+            ((System.Collections.IDictionary)Play.Static("SyvoNor.DevStaff", "_ghostCache").GetValue(null)).Clear();
             using var p = new Play(presets: "Dev.DevStaffEnabled=true");
             Assert.Contains("god mode True", p.Run("equip DevStaff", "spawn Boar Meadows 5"));
             // the wheel's pick is static, so it goes on from wherever an earlier test left it

@@ -28,9 +28,12 @@ namespace SyvoNor.Tests
         /// The Dev Staff picker's lines that load a creature afresh: its pick is static and stays from an earlier Play.
         public static string[] Pick(string creature) => new[] { "type " + creature, "press KILL ALL", "frames 1", "press " + creature, "frames 1" };
 
+        /// A plug-in's private static field.
+        public static System.Reflection.FieldInfo Static(string type, string field) => typeof(WorldPlugin).Assembly.GetType(type)
+            .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+
         /// Sets a plug-in's private static, as a new game process would find it.
-        public static void SetStatic(string type, string field, object value) => typeof(WorldPlugin).Assembly.GetType(type)
-            .GetField(field, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, value);
+        public static void SetStatic(string type, string field, object value) => Static(type, field).SetValue(null, value);
 
         public void Dispose() => Host.Dispose();
     }
