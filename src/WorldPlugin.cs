@@ -219,24 +219,25 @@ namespace SyvoNor
         }
         /// <summary>
         /// Builds the integer mask returned to the callback registered through SlsBridge: zero for
-        /// null, for players or while the mod is off. Values are ORed together: 11 when World mode
-        /// owns stars and leveling is enabled; for a creature BiomeVariants reports a mode for, 79
-        /// when that mode is 2, else 10, plus 32 if it has a drop table. Example: World mode,
-        /// leveling on, mode 1 with a drop table gives 11|10|32 = 43.
+        /// null, for players or while the mod is off. Values are ORed together: level, stats and
+        /// appearance when World mode owns stars and leveling is enabled; for a creature
+        /// BiomeVariants reports a mode for, the whole setup when that mode is 2, else stats and
+        /// appearance, plus loot if it has a drop table. Example: World mode, leveling on, mode 1
+        /// with a drop table gives 11|10|32 = 43.
         /// </summary>
         internal static int SlsExclusion(Character c)
         {
             if (c == null || c.IsPlayer() || !Active) return 0;
             int flags = 0;
-            if (!SlsMode && CreatureLeveling.Enable != null && CreatureLeveling.Enable.Value) flags |= 11;
-            int m, o;
-            if (BiomeVariants.GetMode(c, out m, out o))
+            if (!SlsMode && CreatureLeveling.Enable != null && CreatureLeveling.Enable.Value) flags |= SlsBridge.ExLevel | SlsBridge.ExStats | SlsBridge.ExAppearance;
+            int mode, starCap;
+            if (BiomeVariants.GetMode(c, out mode, out starCap))
             {
-                if (m == 2) flags |= 79;
+                if (mode == 2) flags |= SlsBridge.ExSetup;
                 else
                 {
-                    flags |= 10;
-                    if (BiomeVariants.HasDropTable(c)) flags |= 32;
+                    flags |= SlsBridge.ExStats | SlsBridge.ExAppearance;
+                    if (BiomeVariants.HasDropTable(c)) flags |= SlsBridge.ExLoot;
                 }
             }
             return flags;
