@@ -54,14 +54,14 @@ namespace SyvoNor
                 if (!WorldPlugin.Active || Enable == null || !Enable.Value) return;
                 var c = __instance;
                 if (c == null || c.IsPlayer() || c.IsTamed()) return;             // never players / pets
-                bool __bvActive = BiomeVariants.GetMode(c, out int __bvMode, out int __bvTier);
+                bool variant = BiomeVariants.GetMode(c, out int variantMode, out int starCap);
                 // Bosses: only biome variants are handled; every variant except mode 2 loses the boss flag.
                 if (c.IsBoss())
                 {
-                    if (!__bvActive) return;
+                    if (!variant) return;
                     // This runs before the ownership check, so every peer that starts the creature
                     // clears the flag, not only the owner.
-                    if (__bvMode != 2) c.m_boss = false;
+                    if (variantMode != 2) c.m_boss = false;
                 }
                 var v = c.GetComponent<ZNetView>();
                 if (v == null || !v.IsValid() || !v.IsOwner()) return;
@@ -78,12 +78,12 @@ namespace SyvoNor
                 // roll.
                 z.Set(ZdoLeveled, true);
                 // Mode 2 variants are bosses at a fixed 1★ level.
-                if (__bvActive && __bvMode == 2) { c.m_boss = true; if (c.GetLevel() != 1) c.SetLevel(1); return; }
+                if (variant && variantMode == 2) { c.m_boss = true; if (c.GetLevel() != 1) c.SetLevel(1); return; }
                 if (WorldPlugin.SlsMode)
                 { // SLS owns stars; mode 1 variants are clamped once the SLS roll has settled.
                     if (!_slsLogged) { _slsLogged = true; WorldPlugin.Log?.LogInfo(@"[creaturelvl] StarSystem=SLS: World does not roll stars (StarLevelSystem owns levels)."); }
-                    if (__bvActive && __bvMode == 1 && WorldPlugin.Instance != null)
-                        WorldPlugin.Instance.StartCoroutine(ClampElite(c, __bvTier));
+                    if (variant && variantMode == 1 && WorldPlugin.Instance != null)
+                        WorldPlugin.Instance.StartCoroutine(ClampElite(c, starCap));
                     return;
                 }
                 Vector3 pos = c.transform.position;
@@ -96,7 +96,7 @@ namespace SyvoNor
                 int cFinal = (OverrideExternal != null && !OverrideExternal.Value) ? Mathf.Max(c.GetLevel(), cRoll) : cRoll;
                 // With tier 2 the level is capped at 3, even when a level set elsewhere was
                 // higher.
-                if (__bvActive && __bvMode == 1) cFinal = Mathf.Min(cFinal, __bvTier + 1); // mode 1: cap at the variant's tier
+                if (variant && variantMode == 1) cFinal = Mathf.Min(cFinal, starCap + 1); // mode 1: cap at the variant's tier
                 // SetLevel is called only on a real change.
                 if (cFinal != c.GetLevel()) c.SetLevel(cFinal);
             }
@@ -134,10 +134,10 @@ namespace SyvoNor
                 // Variants whose boss flag Start_Post cleared never reach the tracker.
                 if (__instance == null || !__instance.IsBoss()) return;
                 // Only real bosses count toward difficulty progress.
-                if (!DifficultyTracker.IsRealBoss(__instance, out string cfgPrefab))
+                if (!DifficultyTracker.IsRealBoss(__instance, out string why))
                 {
-                    string _pn = Utils.GetPrefabName(__instance.gameObject);
-                    WorldPlugin.Log?.LogInfo($@"[difficulty] boss-flagged '{_pn}' died: not counted ({cfgPrefab}).");
+                    string pn = Utils.GetPrefabName(__instance.gameObject);
+                    WorldPlugin.Log?.LogInfo($@"[difficulty] boss-flagged '{pn}' died: not counted ({why}).");
                     return;
                 }
                 DifficultyTracker.OnBossKilled(__instance);
