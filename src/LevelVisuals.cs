@@ -197,7 +197,7 @@ namespace SyvoNor
             int needExtra = Mathf.Max(0, (level - 1) - 2); // total pips minus the 2 prefab pips
             int key = l3.GetInstanceID();
             // Clones are hidden, not destroyed, so a bar that levels back up reuses them.
-            if (needExtra == 0) { if (_extra.TryGetValue(key, out var old0)) foreach (var p in old0) if (p != null) p.gameObject.SetActive(false); return; }
+            if (needExtra == 0) { if (_extra.TryGetValue(key, out var old)) foreach (var p in old) if (p != null) p.gameObject.SetActive(false); return; }
             if (!_extra.TryGetValue(key, out var list)) { list = new List<RectTransform>(); _extra[key] = list; }
             // step along x by the spacing between the two prefab pips (or their width) to the right
             float step = l2 != null ? (l3.anchoredPosition.x - l2.anchoredPosition.x) : Mathf.Max(8f, l3.rect.width);
