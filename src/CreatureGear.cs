@@ -66,7 +66,7 @@ namespace SyvoNor
         /// Config text that _variantSets was last parsed from or saved as; the dictionary keys are
         /// 'prefab@Biome'.
         /// </summary>
-        static string _vsrc;
+        static string _variantSetsSrc;
         /// <summary>
         /// weapons starts empty rather than null and unset slots stay null; GiveAndDrop skips null
         /// or empty names, so either means no piece.
@@ -143,7 +143,7 @@ namespace SyvoNor
             try
             {
                 if (!(WorldPlugin.Active && Enable != null && Enable.Value) || _giveItem == null) return;
-                var c = __instance as Character;
+                Character c = __instance;
                 if (c == null || c.IsPlayer() || c.IsBoss() || c.IsTamed()) return;
                 var v = c.GetComponent<ZNetView>();
                 if (v == null || !v.IsValid() || !v.IsOwner()) return;
@@ -157,46 +157,45 @@ namespace SyvoNor
             catch (System.Exception e) { WorldPlugin.Log?.LogWarning(@"[gear] equip failed: " + e.Message); }
         }
 
-        static void GearNow(Humanoid __instance)
+        static void GearNow(Humanoid h)
         {
             try
             {
                 if (!(WorldPlugin.Active && Enable != null && Enable.Value) || _giveItem == null) return;
-                var c = __instance as Character;
+                Character c = h;
                 if (c == null || c.IsPlayer() || c.IsBoss() || c.IsTamed() || c.IsDead()) return;
                 var v = c.GetComponent<ZNetView>();
                 if (v == null || !v.IsValid() || !v.IsOwner()) return;
                 var z = v.GetZDO();
                 if (z == null || z.GetBool(ZdoGeared, false)) return;
                 // Star is level minus one, so a base level-1 creature is star 0.
-                var _star = c.GetLevel() - 1;
+                var star = c.GetLevel() - 1;
                 // Per-variant override (authored in the Beast Staff): gear THIS prefab+biome exactly, no star gate.
                 // Otherwise the faction loadout, for eligible creatures at or above MinStar.
-                var _vs = VariantSetFor(c);
+                var set = VariantSetFor(c);
                 bool progressive;
-                if (_vs != null) progressive = false;
-                else { if (!EliteNames.Eligible(c) || _star < MinStar.Value) return;   // only high tiers
-                       _vs = SetFor(c); if (_vs == null) return; progressive = true; }
+                if (set != null) progressive = false;
+                else { if (!EliteNames.Eligible(c) || star < MinStar.Value) return;   // only high tiers
+                       set = SetFor(c); if (set == null) return; progressive = true; }
                 // The flag is written before any item is given, so a later GiveDefaultItems call
                 // or an exception partway through never gears the creature twice.
                 z.Set(ZdoGeared, true);
-                var set = _vs;
                 var cd = c.GetComponent<CharacterDrop>();
-                float chance = Mathf.Clamp01(GearDropChance.Value + 0.03f * _star);   // a touch more for elites
+                float chance = Mathf.Clamp01(GearDropChance.Value + 0.03f * star);   // a touch more for elites
                 // Sum the set's armor into the ZDO so GetBodyArmor counts it.
-                var sb = ApplyGear(__instance, cd, set, _star, chance, progressive);
+                var armor = ApplyGear(h, cd, set, star, chance, progressive);
                 // Only armour above zero is stored; weapon and shield armour never counts, because
                 // ApplyGear sums just helmet, chest and legs.
-                if (sb > 0f) z.Set(ZdoArmor, sb);
-                if (cd != null && GoldPerStar.Value > 0 && _star > 0)
+                if (armor > 0f) z.Set(ZdoArmor, armor);
+                if (cd != null && GoldPerStar.Value > 0 && star > 0)
                 {
                     var coins = ResolvePrefab("Coins");
                     // AddDrop skips a prefab already in the table, so a coin drop already present
                     // keeps its own amounts.
-                    if (coins != null) AddDrop(cd, coins, 1f, _star * GoldPerStar.Value, _star * GoldPerStar.Value * 2);
+                    if (coins != null) AddDrop(cd, coins, 1f, star * GoldPerStar.Value, star * GoldPerStar.Value * 2);
                 }
                 var pfn = Utils.GetPrefabName(c.gameObject);
-                WorldPlugin.Log?.LogInfo($@"[gear] {pfn} ({_star}★) geared up (armor +{sb:0}{(progressive?"":", variant")}).");
+                WorldPlugin.Log?.LogInfo($@"[gear] {pfn} ({star}★) geared up (armor +{armor:0}{(progressive?"":", variant")}).");
             }
             catch (System.Exception e) { WorldPlugin.Log?.LogWarning(@"[gear] equip failed: " + e.Message); }
         }
@@ -206,7 +205,7 @@ namespace SyvoNor
         // progressive=true (faction loadouts): weapon at MinStar, shield at +1, armor at +2. false (per-variant): the whole set.
         static float ApplyGear(Humanoid h, CharacterDrop cd, GearSet set, int star, float dropChance, bool progressive)
         {
-            float sb = 0f;
+            float armor = 0f;
             if (set.weapons != null && set.weapons.Length > 0 && (!progressive || star >= MinStar.Value))
             {
                 // Index is the absolute instance id modulo the roster size: id -7 with two weapons
@@ -219,11 +218,11 @@ namespace SyvoNor
             if (!progressive || star >= MinStar.Value + 1) GiveAndDrop(h, cd, set.shield, dropChance);
             if (!progressive || star >= MinStar.Value + 2)
             {
-                sb += GiveAndDrop(h, cd, set.helmet, dropChance);       // sum each piece's armor
-                sb += GiveAndDrop(h, cd, set.chest, dropChance);
-                sb += GiveAndDrop(h, cd, set.legs, dropChance);
+                armor += GiveAndDrop(h, cd, set.helmet, dropChance);       // sum each piece's armor
+                armor += GiveAndDrop(h, cd, set.chest, dropChance);
+                armor += GiveAndDrop(h, cd, set.legs, dropChance);
             }
-            return sb;
+            return armor;
         }
 
         // The Beast Staff variant loadout for this prefab+biome, or null if none is authored.
@@ -239,8 +238,8 @@ namespace SyvoNor
         {
             string cur = VariantGear != null ? VariantGear.Value : "";
             // Reuses the cache while the config text equals what it was built or saved from.
-            if (_variantSets != null && cur == _vsrc) return _variantSets;
-            _vsrc = cur; _variantSets = new Dictionary<string, GearSet>(System.StringComparer.OrdinalIgnoreCase);
+            if (_variantSets != null && cur == _variantSetsSrc) return _variantSets;
+            _variantSetsSrc = cur; _variantSets = new Dictionary<string, GearSet>(System.StringComparer.OrdinalIgnoreCase);
             if (string.IsNullOrEmpty(cur)) return _variantSets;
             foreach (var entry in cur.Split(';'))
             {
@@ -306,9 +305,9 @@ namespace SyvoNor
         {
             if (_variantSets != null) _variantSets.Clear();
             if (VariantGear != null) VariantGear.Value = "";
-            // Matching _vsrc to the now-empty config keeps VariantSets from re-parsing; if the
+            // Matching _variantSetsSrc to the now-empty config keeps VariantSets from re-parsing; if the
             // cache was never built, the next call builds it from the empty string.
-            _vsrc = "";
+            _variantSetsSrc = "";
         }
 
         static void SaveVariant()
@@ -326,7 +325,7 @@ namespace SyvoNor
             if (VariantGear != null) VariantGear.Value = s;   // triggers the config save
             // Recording the written text keeps the next VariantSets call on this cache instead of
             // re-parsing it.
-            _vsrc = s;
+            _variantSetsSrc = s;
         }
 
         // Give the piece as a default item, add it to the drop table, and return the armor the piece defines.
