@@ -93,13 +93,13 @@ namespace SyvoNor
         /// The parsed rules. MatchVariant and FindVariantIndex both take the first row with the
         /// same prefab and biome, so a later duplicate row is never used.
         /// </summary>
-        private static readonly List<V> _defs = new List<V>();
+        private static readonly List<Rule> _defs = new List<Rule>();
         /// <summary>
         /// Characters already turned into variants, each with its own copy of the rule including
         /// the hpMult computed in Tick. Damage, health, breath and extra-drop code look creatures
         /// up here rather than matching again. Prune drops dead or destroyed keys.
         /// </summary>
-        private static readonly Dictionary<Character, V> _applied = new Dictionary<Character, V>();
+        private static readonly Dictionary<Character, Rule> _applied = new Dictionary<Character, Rule>();
         /// <summary>
         /// Characters that failed matching or their gate once; Tick skips them. The whole set is
         /// emptied once it grows past 400, and then those creatures are checked again.
@@ -312,7 +312,7 @@ namespace SyvoNor
                 var f = part.Split(':');
                 if (f.Length < 4) continue;
                 if (!Enum.TryParse(f[1].Trim(), true, out Heightmap.Biome biome)) continue;
-                var v = new V { prefab = f[0].Trim(), biome = biome, name = f[2].Trim(), scale = 1f };
+                var v = new Rule { prefab = f[0].Trim(), biome = biome, name = f[2].Trim(), scale = 1f };
                 // An empty or unparseable number leaves 0. Later code reads 0 as "unset":
                 // hpMultCfg 0 means full HP, and dmgMult 0 means the size alone drives damage.
                 if (f.Length > 3) float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out v.hue);
@@ -352,9 +352,9 @@ namespace SyvoNor
         /// Callers that match again later, such as drop tables at death or GetMode, use the
         /// position at that moment, not the one at which Tick applied the variant.
         /// </summary>
-        private static bool MatchVariant(Character c, out V v)
+        private static bool MatchVariant(Character c, out Rule v)
         {
-            v = default(V);
+            v = default(Rule);
             if (_defs.Count == 0) return false;
             var prefab = Utils.GetPrefabName(c.gameObject);
             var biome = Heightmap.FindBiome(c.transform.position);
@@ -365,7 +365,7 @@ namespace SyvoNor
         }
         // 0.3.3 gating: "world spawns only" checks the natural-spawn tag; a chance below 100 % is
         // rolled once per creature (stored on the ZDO, or derived from its UID).
-        private static bool PassesGate(Character c, V d)
+        private static bool PassesGate(Character c, Rule d)
         {
             // Ungated rules pass without needing a network view.
             if (d.chance >= 100f && !d.naturalOnly) return true;
@@ -385,7 +385,7 @@ namespace SyvoNor
                 var uid = zdo.m_uid;
                 // Every peer computes the same number from the ZDO's UID, so a creature without a
                 // stored roll still gets one stable result everywhere.
-                uint x = (uint)(uid.ID * 2654435761u ^ (uint)uid.UserID ^ (uint)(uid.UserID >> 32));
+                uint x = uid.ID * 2654435761u ^ (uint)uid.UserID ^ (uint)(uid.UserID >> 32);
                 x ^= x >> 15; x *= 2246822519u; x ^= x >> 13; // murmur3 finalizer: deterministic per UID
                 roll = (int)(x % 10000u);
                 // Only the owner persists the roll, and later checks read the stored value instead
@@ -459,9 +459,8 @@ namespace SyvoNor
             var parts = new List<string>();
             foreach (var d in _defs)
             {
-                var vv = d;
-                if (vv.chance >= 100f && !vv.naturalOnly) continue;
-                parts.Add($"{vv.name} ({vv.prefab}@{vv.biome}) {(vv.chance <= 0f ? "OFF" : vv.chance.ToString("0.#", CultureInfo.InvariantCulture) + "%" + (vv.naturalOnly ? " world spawns only" : ""))}");
+                if (d.chance >= 100f && !d.naturalOnly) continue;
+                parts.Add($"{d.name} ({d.prefab}@{d.biome}) {(d.chance <= 0f ? "OFF" : d.chance.ToString("0.#", CultureInfo.InvariantCulture) + "%" + (d.naturalOnly ? " world spawns only" : ""))}");
             }
             return parts.Count == 0 ? "none" : string.Join("; ", parts);
         }
@@ -826,7 +825,7 @@ namespace SyvoNor
             // 46 plus poison 11.5.
             try
             {
-                if (!On || (object)__0 == null) return;
+                if (!On || __0 == null) return;
                 Character attacker = __0.GetAttacker();
                 float mult = GetDamageMult(attacker);
                 // Multipliers within 0.001 of 1 are skipped.
@@ -1074,7 +1073,7 @@ namespace SyvoNor
             {
                 if (string.IsNullOrEmpty(pair)) continue;
                 // The drops field is split on ':' along with the rest, so a drop string containing
-                // ':' is cut short; San keeps such characters out of saved custom names.
+                // ':' is cut short; Sanitize keeps such characters out of saved custom names.
                 var f = pair.Split(':');
                 if (f.Length < 3 || !Enum.TryParse(f[1].Trim(), true, out Heightmap.Biome biome)) continue;
                 var rows = new List<DropRow>();
@@ -1100,7 +1099,7 @@ namespace SyvoNor
         }
         /// <summary>
         /// Writes every non-empty table back in the format ParseDropTables reads, using the stored
-        /// "prefab:Biome" keys as written. Custom names pass through San so they cannot break the
+        /// "prefab:Biome" keys as written. Custom names pass through Sanitize so they cannot break the
         /// separators.
         /// </summary>
         private static void SaveDropTables()
@@ -1118,7 +1117,7 @@ namespace SyvoNor
                 {
                     if (!firstr) rows += "|";
                     firstr = false;
-                    rows += r.prefab + "," + r.min + "," + r.max + "," + r.chance.ToString(CultureInfo.InvariantCulture) + "," + r.cap + "," + (r.inheritName ? "1" : "0") + "," + San(r.customName);
+                    rows += r.prefab + "," + r.min + "," + r.max + "," + r.chance.ToString(CultureInfo.InvariantCulture) + "," + r.cap + "," + (r.inheritName ? "1" : "0") + "," + Sanitize(r.customName);
                 }
                 blob += kv.Key + ":" + rows;
             }
@@ -1127,7 +1126,7 @@ namespace SyvoNor
         /// <summary>
         /// Replaces every separator with a space. For example, "Bog,Pelt" is saved as "Bog Pelt".
         /// </summary>
-        private static string San(string s) { return string.IsNullOrEmpty(s) ? "" : s.Replace(',', ' ').Replace('|', ' ').Replace(':', ' ').Replace(';', ' ').Trim(); }
+        private static string Sanitize(string s) { return string.IsNullOrEmpty(s) ? "" : s.Replace(',', ' ').Replace('|', ' ').Replace(':', ' ').Replace(';', ' ').Trim(); }
 
         // ---- drop table access for the editor ----
         public static List<DropRow> GetDropTable(string prefab, Heightmap.Biome biome)
@@ -1290,7 +1289,7 @@ namespace SyvoNor
         /// Runs once per creature, because Tick skips characters already in _applied; a second call
         /// would multiply the movement speeds again.
         /// </summary>
-        private static void Apply(Character c, V v)
+        private static void Apply(Character c, Rule v)
         {
             // rename, rescale, drop the boss flag unless mode 2, clear boss keys, resist overlay, tint
             if (!string.IsNullOrEmpty(v.name)) c.m_name = v.name;
@@ -1378,7 +1377,7 @@ namespace SyvoNor
                 c.m_speed *= k; c.m_walkSpeed *= k; c.m_runSpeed *= k; c.m_swimSpeed *= k; c.m_acceleration *= k; c.m_turnSpeed *= k; } catch { }
         }
 
-        private static void Tint(Character c, V v)
+        private static void Tint(Character c, Rule v)
         {
             // The star steps below equal level minus 1, so the tier brightness starts at the first
             // star.
@@ -1638,7 +1637,7 @@ namespace SyvoNor
                 // same prefab.
                 if (breath.Length == 0) { for (int j = 0; j < _defs.Count; j++) if (_defs[j].prefab == prefab) { breath = _defs[j].breath; break; } }
                 // New rules start ungated at chance 100. Nothing is saved until SaveConfig.
-                _defs.Add(new V { chance = 100f, prefab = prefab, biome = biome, name = name, hue = hue, sat = sat, val = val, tierBright = tierBright, hpMultCfg = hpMult, dmgMult = dmgMult, scale = scale, hpMult = 1f, breath = breath, projectile = projectile, mode = mode, starCap = starCap, parts = parts });
+                _defs.Add(new Rule { chance = 100f, prefab = prefab, biome = biome, name = name, hue = hue, sat = sat, val = val, tierBright = tierBright, hpMultCfg = hpMult, dmgMult = dmgMult, scale = scale, hpMult = 1f, breath = breath, projectile = projectile, mode = mode, starCap = starCap, parts = parts });
             }
         }
         public static string GetVariantBreath(int idx) { return idx < 0 || idx >= _defs.Count ? "" : (_defs[idx].breath ?? ""); }
@@ -1690,7 +1689,7 @@ namespace SyvoNor
         /// A struct, so the rule list, _applied and callers each hold separate copies, and an edit
         /// must be stored back to take effect.
         /// </summary>
-        private struct V
+        private struct Rule
         {
             public string prefab;
             public Heightmap.Biome biome;
