@@ -949,7 +949,7 @@ namespace SyvoNor
             GUILayout.BeginHorizontal();
             // Radio chips for the biome filter; -1 means no biome filter.
             if (GUILayout.Toggle(_filterBiome < 0, "All", GUILayout.Width(46)) && _filterBiome >= 0) _filterBiome = -1;
-            for (int i = 0; i < 8; i++)
+            for (int i = 0; i < BiomeNames.Length; i++)
             {
                 bool on = _filterBiome == i;
                 if (GUILayout.Toggle(on, BiomeNames[i], GUILayout.Width(56)) && !on) _filterBiome = i;

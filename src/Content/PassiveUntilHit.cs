@@ -23,7 +23,7 @@ namespace SyvoNor.Content
         [HarmonyPatch(typeof(BaseAI), nameof(BaseAI.IsEnemy), typeof(Character), typeof(Character))]
         internal static class IsEnemyPatch
         {
-            [HarmonyPriority(800)]
+            [HarmonyPriority(Priority.First)]
             private static bool Prefix(Character a, Character b, ref bool __result)
             {
                 if (Live.Count == 0 || !a || !b) return true;
