@@ -203,7 +203,7 @@ namespace SyvoNor
         public static float VariantFraction(int star)
         {
             // With the defaults, Factor(11) is the 10-star entry 12, so full = 11.
-            float full = (float)(Factor(10 + 1) - 1);   // 10-star factor minus one
+            float full = Factor(10 + 1) - 1;   // 10-star factor minus one
             // full is zero only when the 10-star factor is 1 (for example a list of just "1"); in
             // that case the linear star/10 curve is used.
             if (full <= 0f) return Mathf.Clamp01(star / 10f);
