@@ -161,11 +161,11 @@ namespace SyvoNor.Content
         };
 
         /// <summary>
-        /// One row per seal tier: Item1 is the tier suffix shared with the seal drop ids, Item2 the
-        /// short name, Item3 the trophy key, Item4 the hide and trophy tint, Item5 the blubber
-        /// tint. Iron picks the iron-only 60-second cooking recipe.
+        /// One row per seal tier: Tier is the suffix shared with the seal drop ids, ShortName the
+        /// short name, Trophy the trophy key, HideTint the hide and trophy tint, BlubberTint the
+        /// blubber tint. Iron picks the iron-only 60-second cooking recipe.
         /// </summary>
-        static readonly (string S, string N, string Trophy, string Dark, string Tint, string Name, float Food, float Stam, float Regen, bool Iron)[] SealItems =
+        static readonly (string Tier, string ShortName, string Trophy, string HideTint, string BlubberTint, string Name, float Food, float Stam, float Regen, bool Iron)[] SealItems =
         {
             ("Meadows", "Harbor seal", "HarborSeal", "#584637", "#9d9083", "Cooked harbor seal blubber", 26, 9, 1.5f, false),
             ("BlackForest", "Grey seal", "GreySeal", "#65778d", "#b8a387", "Cooked grey seal blubber", 32, 11, 2, false),
@@ -175,7 +175,7 @@ namespace SyvoNor.Content
         };
 
         /// <summary>
-        /// Trophy display names, looked up by Item3; a tier whose key is missing here would throw
+        /// Trophy display names, looked up by Trophy; a tier whose key is missing here would throw
         /// inside RegisterItems.
         /// </summary>
         static readonly Dictionary<string, string> Trophies = new Dictionary<string, string>
@@ -265,13 +265,13 @@ namespace SyvoNor.Content
             {
                 // Hides and raw blubber carry no food values, so AddItem leaves the donor's food
                 // stats untouched for them.
-                Items.Add(I("VGM_SealHide_" + s.Item1, s.Item2 + " hide", "A supple seal hide.", "SealHide", s.Item4, 1f, 50, 0.5f));
-                Items.Add(I("VGM_SealBlubber_" + s.Item1, s.Item2 + " blubber", "Oily seal blubber. Cook it first.", "SealBlubber", s.Item5, 0.35f, 20, 1f));
+                Items.Add(I("VGM_SealHide_" + s.Tier, s.ShortName + " hide", "A supple seal hide.", "SealHide", s.HideTint, 1f, 50, 0.5f));
+                Items.Add(I("VGM_SealBlubber_" + s.Tier, s.ShortName + " blubber", "Oily seal blubber. Cook it first.", "SealBlubber", s.BlubberTint, 0.35f, 20, 1f));
                 // The cooked row reuses the tier's food, stamina and regen and a burn time of
                 // 1500, and takes s.Name as its display name.
-                Items.Add(I("VGM_CookedSealBlubber_" + s.Item1, s.Name, "Rendered, crispy blubber.", "CookedSealBlubber", s.Item5, 0.35f, 20, 1f,
+                Items.Add(I("VGM_CookedSealBlubber_" + s.Tier, s.Name, "Rendered, crispy blubber.", "CookedSealBlubber", s.BlubberTint, 0.35f, 20, 1f,
                     s.Food, s.Stam, s.Regen, 1500));
-                Items.Add(I("VGM_Trophy" + s.Item3, Trophies[s.Item3], "The head of a seal.", "TrophySeal", s.Item4, 1f, 20, 2f));
+                Items.Add(I("VGM_Trophy" + s.Trophy, Trophies[s.Trophy], "The head of a seal.", "TrophySeal", s.HideTint, 1f, 20, 2f));
             }
 
             // Each row is wrapped in AddItem's own try, so one bad row does not stop the others.
@@ -281,7 +281,7 @@ namespace SyvoNor.Content
             AddCooking("VGM_MooseMeat_BlackForest", "VGM_CookedMooseMeat_BlackForest", false, 25f);
             // Monk and hooded seal blubber cook only on the iron station in 60 seconds; the other
             // three cook in 25 seconds on both stations.
-            foreach (var s in SealItems) AddCooking("VGM_SealBlubber_" + s.Item1, "VGM_CookedSealBlubber_" + s.Item1, s.Iron, s.Iron ? 60f : 25f);
+            foreach (var s in SealItems) AddCooking("VGM_SealBlubber_" + s.Tier, "VGM_CookedSealBlubber_" + s.Tier, s.Iron, s.Iron ? 60f : 25f);
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace SyvoNor.Content
             {
                 Name = spec.Name,
                 Faction = spec.Faction,
-                DropConfigs = spec.Drops.Select(d => new DropConfig { Item = d.Item1, MinAmount = d.Item2, MaxAmount = d.Item3, Chance = d.Item4, LevelMultiplier = d.Item4 >= 100 }).ToArray(),
+                DropConfigs = spec.Drops.Select(d => new DropConfig { Item = d.Item, MinAmount = d.Min, MaxAmount = d.Max, Chance = d.Chance, LevelMultiplier = d.Chance >= 100 }).ToArray(),
                 SpawnConfigs = new[]
                 {
                     new SpawnConfig
