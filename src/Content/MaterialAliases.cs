@@ -28,19 +28,14 @@ namespace SyvoNor.Content
         {
             Enabled = config.Bind("Materials", "EnableAliases", true,
                 "World 0.4.0 (was Minions 0.5.1): biome pelts, hides and trophies (Dire Wolf Pelt, Frost Bjorn Hide, Mist Vile Trophy ...) count as the vanilla item in every recipe and building cost. The plain vanilla item is used first.");
-            Aliases = config.Bind("Materials", "Aliases",
-                "WolfPelt=VGM_WolfPelt_BlackForest,VGM_WolfPelt_Swamp,VGM_WolfPelt_Plains,VGM_WolfPelt_Mistlands,VGM_WolfPelt_Ashlands,VGM_WolfPelt_DeepNorth;"
-                + "TrophyWolf=VGM_TrophyWolf_BlackForest,VGM_TrophyWolf_Swamp,VGM_TrophyWolf_Plains,VGM_TrophyWolf_Mistlands,VGM_TrophyWolf_Ashlands,VGM_TrophyWolf_DeepNorth;"
-                + "BjornHide=VGM_BjornHide_Swamp,VGM_BjornHide_Mountain,VGM_BjornHide_DeepNorth;"
-                + "TrophyBjorn=VGM_TrophyBjorn_Swamp,VGM_TrophyBjorn_Mountain,VGM_TrophyBjorn_DeepNorth;"
-                + "TrophyBjornUndead=VGM_TrophyBjornUndead_Swamp,VGM_TrophyBjornUndead_Mistlands,VGM_TrophyBjornUndead_Ashlands,VGM_TrophyBjornUndead_Charred",
+            Aliases = config.Bind("Materials", "Aliases", CreatureVariantItems.DefaultAliases,
                 "Base item prefab = alias prefabs (comma list), groups split by ';'. Restart after changing.");
         }
         /// <summary>
         /// Falls back to the same default text when Aliases has not been bound, so EnsureMap can
         /// still build a map before Bind runs.
         /// </summary>
-        internal static string AllGroups() => Aliases?.Value ?? "WolfPelt=VGM_WolfPelt_BlackForest,VGM_WolfPelt_Swamp,VGM_WolfPelt_Plains,VGM_WolfPelt_Mistlands,VGM_WolfPelt_Ashlands,VGM_WolfPelt_DeepNorth;TrophyWolf=VGM_TrophyWolf_BlackForest,VGM_TrophyWolf_Swamp,VGM_TrophyWolf_Plains,VGM_TrophyWolf_Mistlands,VGM_TrophyWolf_Ashlands,VGM_TrophyWolf_DeepNorth;BjornHide=VGM_BjornHide_Swamp,VGM_BjornHide_Mountain,VGM_BjornHide_DeepNorth;TrophyBjorn=VGM_TrophyBjorn_Swamp,VGM_TrophyBjorn_Mountain,VGM_TrophyBjorn_DeepNorth;TrophyBjornUndead=VGM_TrophyBjornUndead_Swamp,VGM_TrophyBjornUndead_Mistlands,VGM_TrophyBjornUndead_Ashlands,VGM_TrophyBjornUndead_Charred";
+        internal static string AllGroups() => Aliases?.Value ?? CreatureVariantItems.DefaultAliases;
         /// <summary>
         /// Both maps use the item's shared m_name token rather than the prefab name, because
         /// requirements and inventory calls identify items by that token, as ConsumePatch shows.
