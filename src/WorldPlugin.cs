@@ -30,7 +30,7 @@ namespace SyvoNor
         /// </summary>
         private static bool _tried;
         private static object _inst;
-        private static MethodInfo _m;
+        private static MethodInfo _localize;
         public static string T(string s)
         {
             if (string.IsNullOrEmpty(s)) return s;
@@ -39,8 +39,8 @@ namespace SyvoNor
                 _tried = true;
                 Resolve();
             }
-            if (_inst != null && _m != null)
-                try { return (string)_m.Invoke(_inst, new object[] { s }); } catch { }
+            if (_inst != null && _localize != null)
+                try { return (string)_localize.Invoke(_inst, new object[] { s }); } catch { }
             return s;
         }
         private static void Resolve()
@@ -66,7 +66,7 @@ namespace SyvoNor
                     var fi = t.GetField("m_instance", BindingFlags.Public | BindingFlags.Static | BindingFlags.NonPublic);
                     _inst = fi != null ? fi.GetValue(null) : null;
                 }
-                _m = t.GetMethod("Localize", new[] { typeof(string) });
+                _localize = t.GetMethod("Localize", new[] { typeof(string) });
             }
             catch { }
         }

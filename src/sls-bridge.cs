@@ -44,7 +44,7 @@ namespace SyvoNor
         /// <summary>
         /// Holds methods keyed as name/parameter count, for example GetCapability/1.
         /// </summary>
-        static readonly Dictionary<string, MethodInfo> _m = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<string, MethodInfo> _methods = new Dictionary<string, MethodInfo>();
         /// <summary>
         /// Holds the names of methods whose call has already thrown, so each one logs at most one
         /// warning.
@@ -74,8 +74,8 @@ namespace SyvoNor
                     // Overloads with the same parameter count share one key, so only the one
                     // GetMethods returns first can be called.
                     string key = mi.Name + "/" + mi.GetParameters().Length;
-                    if (!_m.ContainsKey(key))    // first overload wins
-                        _m[key] = mi;
+                    if (!_methods.ContainsKey(key))    // first overload wins
+                        _methods[key] = mi;
                 }
                 // Invoke needs _api and the filled method table, which is why this call comes
                 // last. A non-int result leaves the version at 0, and that makes Available false.
@@ -98,7 +98,7 @@ namespace SyvoNor
         /// </summary>
         static object Invoke(string name, int argc, params object[] args)
         {
-            if (_api == null || !_m.TryGetValue(name + "/" + argc, out var mi)) return null;
+            if (_api == null || !_methods.TryGetValue(name + "/" + argc, out var mi)) return null;
             try { return mi.Invoke(null, args); }
             catch (Exception e)
             {
